@@ -1,0 +1,16 @@
+#pragma warning disable CS1591
+using DatabaseMonitor.Api.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace DatabaseMonitor.Api.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(AppDbContext))]
+    [Migration("20260802105137_AddMonitoringAndAlertSchema")]
+    public partial class AddMonitoringAndAlertSchema : Migration
+    {
+    }
+}

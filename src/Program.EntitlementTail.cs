@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Claims;
+using System.Threading;
+using System.Threading.Tasks;
+using DatabaseMonitor.Api;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+
+public partial class Program
+{
+    private sealed partial class EndpointHandlers
+    {
+        internal async Task<IResult> DeleteJobNameExclusion(Guid id, ClaimsPrincipal principal, IDbContextFactory<AppDbContext> factory, CancellationToken token)
+        {
+            if (!principal.IsInRole("Admin")
+                && !principal.IsInRole("admin")
+                && !principal.IsInRole("database_administrator"))
+            {
+                return Results.Json(new { error = "Your role cannot modify alert thresholds." }, statusCode: 403);
+            }
+
+            await using var db = await factory.CreateDbContextAsync(token);
+            var item = await db.JobNameExclusions.SingleOrDefaultAsync(item => item.Id == id, token);
+            if (item is null) return Results.NotFound();
+            db.JobNameExclusions.Remove(item);
+            await db.SaveChangesAsync(token);
+            return Results.NoContent();
+        }
+
+        internal IResult GetApplicationStorage(ApplicationStorageService service) =>
+            Results.Ok(service.Current());
+
+        internal async Task<IResult> TestApplicationStorage(
+            ApplicationStorageTargetRequest request,
+            ApplicationStorageService service,
+            CancellationToken cancellationToken) =>
+            Results.Ok(await service.TestAsync(request, cancellationToken));
+
+        internal async Task<IResult> MigrateApplicationStorage(
+            ApplicationStorageTargetRequest request,
+            ApplicationStorageService service,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                return Results.Ok(await service.MigrateAsync(request, cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+            catch (Exception exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> ActivateApplicationStorage(
+            ApplicationStorageService service,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                await service.ActivateAsync(cancellationToken);
+                return Results.Ok(new { activated = true });
+            }
+            catch (InvalidOperationException exception)
+            {
+                return Results.Conflict(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> RollbackApplicationStorage(
+            ApplicationStorageService service,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                await service.RollbackAsync(cancellationToken);
+                return Results.Ok(new { rolledBack = true });
+            }
+            catch (InvalidOperationException exception)
+            {
+                return Results.Conflict(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> GetReportCatalog(
+            DatabaseEngine? engine,
+            ClaimsPrincipal principal,
+            UserManager<ApplicationUser> users,
+            ReportService reports,
+            CancellationToken cancellationToken)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null
+                ? Results.Unauthorized()
+                : Results.Ok(await reports.CatalogAsync(user.Id, engine, cancellationToken));
+        }
+
+        internal async Task<IResult> MarkReportFavorite(
+            string reportKey,
+            ClaimsPrincipal principal,
+            UserManager<ApplicationUser> users,
+            ReportService reports,
+            CancellationToken cancellationToken)
+        {
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            await reports.SetFavoriteAsync(user.Id, reportKey, true, cancellationToken);
+            return Results.NoContent();
+        }
+
+        internal async Task<IResult> UnmarkReportFavorite(
+            string reportKey,
+            ClaimsPrincipal principal,
+            UserManager<ApplicationUser> users,
+            ReportService reports,
+            CancellationToken cancellationToken)
+        {
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            await reports.SetFavoriteAsync(user.Id, reportKey, false, cancellationToken);
+            return Results.NoContent();
+        }
+
+        internal async Task<IResult> ExecuteReport2(
+            ReportExecuteRequest request,
+            ClaimsPrincipal principal,
+            UserManager<ApplicationUser> users,
+            ReportService reports,
+            CancellationToken cancellationToken)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null
+                ? Results.Unauthorized()
+                : Results.Ok(await reports.ExecuteAsync(user.Id, request, cancellationToken));
+        }
+
+        internal async Task<IResult> ExportReportWorkbook(
+            ReportExecuteRequest request,
+            ClaimsPrincipal principal,
+            UserManager<ApplicationUser> users,
+            ReportService reports,
+            CancellationToken cancellationToken)
+        {
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            var result = await reports.ExecuteAsync(user.Id, request, cancellationToken);
+            var bytes = ReportService.Workbook(result);
+            var name = $"{result.ReportKey}-{DateTimeOffset.UtcNow:yyyyMMdd-HHmmss}.xlsx";
+            return Results.File(
+                bytes,
+                "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
+                name);
+        }
+
+        internal IResult ValidateCustomReport2(CustomReportSaveRequest request, ReportService reports) =>
+            Results.Ok(reports.Validate(request));
+
+        internal async Task<IResult> GetCustomReport2(
+            Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await reports.GetCustomAsync(user.Id, id, token));
+        }
+
+        internal async Task<IResult> CreateCustomReport2(
+            CustomReportSaveRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await reports.SaveCustomAsync(user.Id, request, null, token));
+        }
+
+        internal async Task<IResult> UpdateCustomReport2(
+            Guid id, CustomReportSaveRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await reports.SaveCustomAsync(user.Id, request, id, token));
+        }
+
+        internal async Task<IResult> DeleteCustomReport2(
+            Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            await reports.DeleteCustomAsync(user.Id, id, token);
+            return Results.NoContent();
+        }
+
+        internal async Task<IResult> GetDashboardCatalog(
+            Guid serverId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, LicenseEntitlementService licensing, CancellationToken token)
+        {
+            if (!licensing.Has("dashboards.customize")) return Results.Forbid();
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.CatalogAsync(user.Id, serverId, token));
+        }
+
+        internal async Task<IResult> GetDashboard2(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.GetAsync(dashboardId, user.Id, token));
+        }
+
+        internal async Task<IResult> CreateDashboard2(DashboardCreateRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.CreateAsync(request, user.Id, token));
+        }
+
+        internal async Task<IResult> ImportDashboard2(DashboardImportRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.ImportAsync(request, user.Id, token));
+        }
+
+        internal async Task<IResult> PublishDashboard(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.PublishAsync(dashboardId, user.Id, token));
+        }
+
+        internal async Task<IResult> CloneDashboard2(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.CloneAsync(dashboardId, user.Id, token));
+        }
+
+        internal async Task<IResult> RestoreDashboardDefaults(Guid dashboardId, DashboardService dashboards, CancellationToken token) =>
+            Results.Ok(await dashboards.RestoreDefaultsAsync(dashboardId, token));
+
+        internal async Task<IResult> CreateDashboardPanel2(Guid dashboardId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.SavePanelAsync(dashboardId, null, request, user.Id, token));
+        }
+
+        internal async Task<IResult> UpdateDashboardPanel2(Guid dashboardId, Guid panelId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.SavePanelAsync(dashboardId, panelId, request, user.Id, token));
+        }
+
+        internal async Task<IResult> DeleteDashboardPanel2(Guid dashboardId, Guid panelId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            await dashboards.DeletePanelAsync(dashboardId, panelId, user.Id, token);
+            return Results.NoContent();
+        }
+
+        internal async Task<IResult> SaveDashboardLayout(Guid dashboardId, DashboardLayoutItem[] request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            await dashboards.SaveLayoutAsync(dashboardId, request, user.Id, token);
+            return Results.NoContent();
+        }
+
+        internal async Task<IResult> TestDashboardPanel(Guid dashboardId, Guid serverId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.TestPanelAsync(serverId, dashboardId, request, user.Id, token));
+        }
+
+        internal async Task<IResult> ExecuteDashboardPanel(Guid dashboardId, Guid panelId, Guid serverId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.ExecutePanelAsync(serverId, dashboardId, panelId, user.Id, token));
+        }
+
+        internal async Task<IResult> ExportDashboard2(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        {
+            var user = await users.GetUserAsync(principal);
+            return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.ExportAsync(dashboardId, user.Id, token));
+        }
+
+        internal IResult GetDeploymentCatalog(DatabaseEngine engine, LicenseEntitlementService licensing)
+        {
+            if (!licensing.Has("deployment.execute"))
+                return Results.Json(new
+                {
+                    error = "DBA Deployment requires the deployment.execute entitlement.",
+                    requiredEntitlement = "deployment.execute",
+                    edition = licensing.Snapshot().Edition
+                }, statusCode: 403);
+            IReadOnlyList<DeploymentCatalogItem> items = engine switch
+            {
+                DatabaseEngine.SqlServer =>
+                [
+                    new("brent_ozar_blitz","Brent Ozar First Responder Kit","Core sp_Blitz diagnostic and troubleshooting procedures.","ThirdParty","External source","https://github.com/BrentOzarULTD/SQL-Server-First-Responder-Kit"),
+                    new("sp_whoisactive","Adam Machanic sp_WhoIsActive","Active-session diagnostics for SQL Server.","ThirdParty","External source","https://github.com/amachanic/sp_whoisactive"),
+                    new("ola_hallengren","Ola Hallengren Maintenance Solution","Backup, integrity-check, and index-maintenance procedures and jobs.","ThirdParty","External source","https://ola.hallengren.com/"),
+                    new("erik_darling_data","Erik Darling Data","SQL Server troubleshooting and performance-analysis procedures.","ThirdParty","External source","https://github.com/erikdarlingdata/DarlingData"),
+                    new("sqlwatch_41","SQLWATCH 4.1","Bundled monitoring objects, jobs, and baseline configuration.","Recommended","Bundled")
+                ],
+                DatabaseEngine.PostgreSql => [new("postgres_homebuilt_monitoring","Homebuilt PostgreSQL Monitoring","Lightweight monitoring schema, snapshot tables, and capture procedures.","Recommended","Bundled")],
+                DatabaseEngine.MySql => [new("mysql_my2_collector_80","My2 Collector for MySQL","Collector objects and scheduled events used by MySQL monitoring dashboards.","ThirdParty","External source","https://github.com/meob/my2Collector")],
+                DatabaseEngine.Oracle => [new("oracle_baseline_monitor","Oracle Baseline Monitor","Schema-only metrics repository, capture procedure, and scheduler job.","Recommended","Bundled")],
+                _ => []
+            };
+            return Results.Ok(new { requiredEntitlement = "deployment.execute", edition = licensing.Snapshot().Edition, engine, items });
+        }
+
+        internal async Task<IResult> GetDeploymentStatus(
+            Guid serverId,
+            DeploymentService deployments,
+            LicenseEntitlementService licensing,
+            CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("deployment.execute")) return Results.Forbid();
+            return Results.Ok(await deployments.GetStatusAsync(serverId, cancellationToken));
+        }
+
+        internal async Task<IResult> GetDeploymentRuns(
+            Guid? serverId,
+            AppDbContext db,
+            LicenseEntitlementService licensing)
+        {
+            if (!licensing.Has("deployment.execute")) return Results.Forbid();
+            var query = db.DeploymentRuns.AsNoTracking();
+            if (serverId is Guid id) query = query.Where(item => item.ServerTargetId == id);
+            return Results.Ok((await query.ToListAsync())
+                .OrderByDescending(item => item.RequestedAt)
+                .Take(100));
+        }
+    }
+}
