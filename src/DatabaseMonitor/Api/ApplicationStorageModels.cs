@@ -1,4 +1,3 @@
-using DatabaseMonitor.Infrastructure;
 
 namespace DatabaseMonitor.Api;
 

@@ -1,18 +1,10 @@
 using System.Data.Common;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DatabaseMonitor.Api.Data;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 
 namespace DatabaseMonitor.Api;
-
-public sealed record CredentialServer(Guid Id, string Name, DatabaseEngine Engine, string Environment, string Endpoint);
-public sealed record CredentialAccountServer(bool Locked, bool CanManagePassword, string AccountType, PasswordRotation? PasswordRotation);
-public sealed record CredentialAccountMatrix(string Username, IReadOnlyList<Guid> Present, IReadOnlyList<Guid> Missing, IReadOnlyDictionary<Guid, CredentialAccountServer> Servers);
-public sealed record CredentialEstateSnapshot(DateTimeOffset? ScannedAt, IReadOnlyList<CredentialServer> Servers, IReadOnlyDictionary<Guid, string> ScanErrors, IReadOnlyList<CredentialAccountMatrix> Accounts);
-public sealed record CredentialActionResult(Guid ServerId, string ServerName, string Status, string Summary);
-public sealed record CredentialBulkResult(string Action, string Username, int Successful, int Failed, IReadOnlyList<CredentialActionResult> Results);
 
 /// <summary>User-managed database accounts and their cached per-server matrix.</summary>
 public sealed class CredentialManagerService

@@ -1,4 +1,3 @@
-using DatabaseMonitor.Api.Data.Entities;
 
 namespace DatabaseMonitor.Api;
 

@@ -2,9 +2,6 @@ using System.Data.Common;
 using System.Linq.Expressions;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DatabaseMonitor.Api.Data;
-using DatabaseMonitor.Api.Services;
-using DatabaseMonitor.Shared;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 

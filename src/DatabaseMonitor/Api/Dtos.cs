@@ -1,4 +1,3 @@
-using DatabaseMonitor.Domain;
 
 namespace DatabaseMonitor.Api
 {

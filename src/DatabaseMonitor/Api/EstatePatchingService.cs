@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using System.Text.Json;
-using DatabaseMonitor.Api.Services;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 

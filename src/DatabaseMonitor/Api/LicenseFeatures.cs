@@ -1,4 +1,3 @@
-using DatabaseMonitor.Data;
 using Microsoft.AspNetCore.Http;
 
 namespace DatabaseMonitor.Api;

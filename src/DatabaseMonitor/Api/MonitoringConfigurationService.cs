@@ -50,7 +50,7 @@ public sealed class MonitoringConfigurationService(AppDbContext database)
     {
         // Duplicate channel ids are collapsed first, so the link rows added below never repeat a
         // (rule, channel) pair.
-        var channelIds = request.NotificationChannelIds.Distinct().ToArray();
+        var channelIds = request.ChannelIds.Distinct().ToArray();
         if (channelIds.Length == 0) throw new ArgumentException("At least one notification channel is required.");
         foreach (var channelId in channelIds)
         {
@@ -61,7 +61,7 @@ public sealed class MonitoringConfigurationService(AppDbContext database)
 
         // When id is null a new rule is built and added further down; when id is given but matches
         // no rule, KeyNotFoundException is thrown before anything is changed.
-        var rule = id is null ? new AlertRule() : await database.AlertRules.SingleOrDefaultAsync(item => item.Id == id, token) ?? throw new KeyNotFoundException("Alert rule was not found.");
+        var rule = id is null ? new AlertRule { Name = request.Name } : await database.AlertRules.SingleOrDefaultAsync(item => item.Id == id, token) ?? throw new KeyNotFoundException("Alert rule was not found.");
         rule.Name = request.Name;
         rule.Enabled = request.Enabled;
         rule.CheckId = request.CheckId;

@@ -1,6 +1,5 @@
 using System.Net.Mail;
 using System.Text.Json;
-using DatabaseMonitor.ControlPlane;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,3 @@
-using DatabaseMonitor.Core;
 
 namespace DatabaseMonitor.Api;
 

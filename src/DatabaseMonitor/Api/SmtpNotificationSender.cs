@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Mail;
 using System.Text.Json;
-using DatabaseMonitor.ControlPlane;
 
 namespace DatabaseMonitor.Api;
 

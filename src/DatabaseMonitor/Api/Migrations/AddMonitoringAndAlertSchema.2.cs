@@ -1,5 +1,4 @@
 #pragma warning disable CS1591
-using DatabaseMonitor.Api.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
