@@ -246,7 +246,7 @@ public sealed class DashboardService(AppDbContext database, IDataProtectionProvi
             .Select(index => Guid.Parse($"db5e0000-0000-0000-0000-{index:000000000000}"))
             .Concat(Enumerable.Range(1, 4).Select(index => Guid.Parse($"ad5e0000-0000-0000-0000-{index:000000000000}")))
             .ToArray();
-        var existing = await database.CustomDashboards.Where(item => suppliedIds.Contains(item.Id)).ToListAsync(token);
+        var existing = await database.CustomDashboards.Where(item => suppliedIds.Contains(item.Id) || item.Type != "Custom").ToListAsync(token);
         var sqlWatchDashboard = existing.SingleOrDefault(item => item.Type == "Integration" && item.Name == "SQLWatch");
         var definitions = BuiltIns().Where(definition => !existing.Any(item =>
             item.Engine == definition.Dashboard.Engine &&

@@ -421,7 +421,7 @@ public sealed class DeploymentService(
         var totalBatches = 0;
         foreach (var script in scripts.OrderBy(item => item.Name, StringComparer.OrdinalIgnoreCase))
         {
-            var sql = System.Text.Encoding.UTF8.GetString(protector.Unprotect(script.ProtectedContent));
+            var sql = protector.Unprotect(script.ProtectedContent);
             // Only SQL Server text is split on GO. Other engines receive the whole script as one
             // command.
             var batches = engine == DatabaseEngine.SqlServer

@@ -76,7 +76,7 @@ public sealed class EstatePatchingService(
 
     public async Task<PatchAssessment> AssessAsync(CancellationToken cancellationToken)
     {
-        var servers = await database.ServerTargets.Where(item => item.Enabled).ToListAsync(cancellationToken);
+        var servers = await database.Servers.Where(item => item.Enabled).ToListAsync(cancellationToken);
         var ids = servers.Select(item => item.Id).ToArray();
         var credentials = await database.ServerCredentials
             .Where(item => ids.Contains(item.ServerTargetId))
@@ -127,11 +127,11 @@ public sealed class EstatePatchingService(
             // version in the server's own version text.
             var current = versions.FirstOrDefault() ?? VersionPattern.Match(server.Version).Value;
             var target = versions.Length > 1 ? versions[^1] : "";
-            // Offline wins over patch status; Warning, Critical or Error marks the server ready,
+            // Offline wins over patch status; Warning or Critical marks the server ready,
             // and a missing or other status means setup.
             var state = !connected ? "offline" :
                 patch?.Status == HealthStatus.Healthy ? "current" :
-                patch?.Status is HealthStatus.Warning or HealthStatus.Critical or HealthStatus.Error ? "ready" : "setup";
+                patch?.Status is HealthStatus.Warning or HealthStatus.Critical ? "ready" : "setup";
             var preparation = platform.Item1 switch
             {
                 "windows" => "SQL Agent local installer or dbatools",
@@ -147,7 +147,7 @@ public sealed class EstatePatchingService(
                 state == "current" ? "Not required" : preparation, connected, state == "ready");
         });
         var items = await Task.WhenAll(tasks);
-        return new PatchAssessment(items, DateTimeOffset.UtcNow);
+        return new PatchAssessment(DateTimeOffset.UtcNow, items);
     }
 
     public async Task<PatchPreflightResult> PreflightAsync(IReadOnlyList<Guid> serverIds, string? requestedBy, CancellationToken cancellationToken)
