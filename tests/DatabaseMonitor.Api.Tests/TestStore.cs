@@ -11,7 +11,9 @@ public sealed class TestStore : IDisposable
 
     public string ConnectionString => $"Data Source={Path.Combine(Folder, "store.db")};Pooling=False";
 
-    public IDataProtectionProvider Protection => DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Folder, "keys")));
+    /// <summary>Keys beside the store under the program's application name, as Program.Main sets them.</summary>
+    public IDataProtectionProvider Protection =>
+        DataProtectionProvider.Create(new DirectoryInfo(Path.Combine(Folder, "keys")), builder => builder.SetApplicationName("DatabaseMonitor"));
 
     public AppDbContext Open() => new(new DbContextOptionsBuilder<AppDbContext>().UseSqlite(ConnectionString).Options);
 
