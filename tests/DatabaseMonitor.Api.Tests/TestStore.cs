@@ -1,6 +1,8 @@
 using DatabaseMonitor.Api;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace DatabaseMonitor.Api.Tests;
 
@@ -22,6 +24,25 @@ public sealed class TestStore : IDisposable
         var database = Open();
         await database.Database.MigrateAsync();
         return database;
+    }
+
+    /// <summary>The program's services over this store, registered as Program.Main registers them.</summary>
+    public ServiceProvider Services(Dictionary<string, string?>? settings = null)
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            { ["Database:Path"] = Path.Combine(Folder, "store.db") }.Concat(settings ?? [])).Build();
+        var services = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(configuration);
+        services.AddDataProtection().SetApplicationName("DatabaseMonitor").PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(Folder, "keys")));
+        services.AddDbContextFactory<AppDbContext>(options => ApplicationStorageBootstrap.Configure(options, ApplicationDatabaseProvider.Sqlite, ConnectionString), ServiceLifetime.Singleton);
+        services.AddSignalR();
+        services.AddHttpClient("pushover");
+        services.AddSingleton<ConnectionProbeService>().AddSingleton<ILicenseClock, SystemLicenseClock>()
+            .AddSingleton<IProductReleaseInfo, ProductReleaseInfo>().AddSingleton<LicenseEntitlementService>()
+            .AddSingleton<ApplicationMaintenanceState>().AddSingleton<IRefreshQueue, RefreshQueue>()
+            .AddSingleton<INotificationSender, SmtpNotificationSender>().AddSingleton<INotificationSender, PushoverNotificationSender>()
+            .AddScoped<EngineHealthCheckService>().AddScoped<AlertEvaluationService>().AddScoped<ThresholdService>()
+            .AddScoped<RefreshExecutor>().AddScoped<NotificationChannelService>().AddScoped<MonitoringConfigurationService>();
+        return services.BuildServiceProvider();
     }
 
     public void Dispose() => Directory.Delete(Folder, recursive: true);
