@@ -4,9 +4,10 @@ using System.Text.Json;
 namespace DatabaseMonitor.Api;
 
 /// <summary>
-/// Posts one message to the Pushover messages API using the named "pushover" client.
+/// Posts one message to the Pushover messages API using the named "pushover" client. The address
+/// comes from the Pushover:ApiUrl setting, with the public service as the default.
 /// </summary>
-public sealed class PushoverNotificationSender(IHttpClientFactory clients) : INotificationSender
+public sealed class PushoverNotificationSender(IHttpClientFactory clients, IConfiguration settings) : INotificationSender
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
@@ -35,7 +36,7 @@ public sealed class PushoverNotificationSender(IHttpClientFactory clients) : INo
             form["expire"] = configuration.ExpireSeconds.ToString(CultureInfo.InvariantCulture);
         }
         using var response = await clients.CreateClient("pushover")
-            .PostAsync("https://api.pushover.net/1/messages.json", new FormUrlEncodedContent(form), cancellationToken);
+            .PostAsync(settings["Pushover:ApiUrl"] ?? "https://api.pushover.net/1/messages.json", new FormUrlEncodedContent(form), cancellationToken);
         if (response.IsSuccessStatusCode) return;
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         // At most 500 characters of the response body go into the error, e.g. a 2000-character
