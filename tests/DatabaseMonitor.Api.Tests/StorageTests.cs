@@ -40,8 +40,7 @@ public sealed class StorageTests
     public async Task MigrationCopiesTheStoreIntoANewDatabaseAndRefusesOneThatIsNotEmpty(ApplicationDatabaseProvider provider, DatabaseEngine engine)
     {
         using var store = new TestStore();
-        await using var source = store.Open();
-        await source.Database.EnsureCreatedAsync();
+        await using var source = await store.CreatedAsync();
         var server = Engines.Target(engine);
         source.Users.Add(new ApplicationUser { UserName = "admin@example.test", Email = "admin@example.test", DisplayName = "Admin" });
         source.Servers.Add(server);

@@ -26,6 +26,17 @@ public sealed class TestStore : IDisposable
         return database;
     }
 
+    /// <summary>
+    /// Every table of the model, as the store has them once the start has run its statements
+    /// after the migrations.
+    /// </summary>
+    public async Task<AppDbContext> CreatedAsync()
+    {
+        var database = Open();
+        await database.Database.EnsureCreatedAsync();
+        return database;
+    }
+
     /// <summary>The program's services over this store, registered as Program.Main registers them.</summary>
     public ServiceProvider Services(Dictionary<string, string?>? settings = null)
     {
