@@ -19,6 +19,11 @@ using Microsoft.Extensions.Options;
 
 public partial class Program {
     private sealed partial class EndpointHandlers {
+        // The handlers keep no state, so Program.Main maps every route through one instance.
+        internal static readonly EndpointHandlers Instance = new();
+
+        internal IResult ReturnNotFound() => Results.NotFound();
+
         internal async Task<IResult> DeleteUserAsync(Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users) {
             var user = await users.FindByIdAsync(id.ToString());
             if (user is null) return Results.NotFound();
@@ -152,5 +157,392 @@ public partial class Program {
             // hand.
             return Results.Created($"/api/servers/{target.Id}", target);
         }
+
+        internal async Task<IResult> ListCmsFolders(CmsImportRequest request, CmsImportService cms, CancellationToken cancellationToken) {
+            try
+            {
+                return Results.Ok(new { data = await cms.GetFoldersAsync(ToCmsConnection(request), cancellationToken) });
+            }
+            catch (Exception exception)
+            {
+                return Results.BadRequest(new { message = BuildCmsImportError(exception, request) });
+            }
+        }
+
+        internal async Task<IResult> ImportCmsServers(
+            CmsImportRequest request,
+            CmsImportService cms,
+            AppDbContext db,
+            IDataProtectionProvider protection,
+            DatabaseMonitor.Api.LicenseEntitlementService licensing,
+            CancellationToken cancellationToken)
+        {
+            if (licensing.IsFreeEdition)
+            {
+                return Results.Conflict(new { message = "SQL Server CMS import is unavailable after the Evaluation expires. Activate Professional to import an estate." });
+            }
+
+            if (request.ServerGroupId is null)
+            {
+                return Results.ValidationProblem(new Dictionary<string, string[]> { ["serverGroupId"] = ["Select a CMS folder."] });
+            }
+
+            var importedMode = request.ImportedAuthenticationMode.Trim().ToLowerInvariant();
+            if (importedMode is not ("integrated" or "username-password" or "none"))
+            {
+                return Results.ValidationProblem(new Dictionary<string, string[]>
+                {
+                    ["importedAuthenticationMode"] = ["Choose integrated, username-password, or none."]
+                });
+            }
+            if (importedMode == "username-password" && (string.IsNullOrWhiteSpace(request.ImportedUsername) || string.IsNullOrEmpty(request.ImportedPassword)))
+            {
+                return Results.ValidationProblem(new Dictionary<string, string[]>
+                {
+                    ["importedCredential"] = ["Imported-server username and password are required."]
+                });
+            }
+
+            IReadOnlyList<CmsRegistration> registrations;
+            try
+            {
+                registrations = await cms.GetRegistrationsAsync(ToCmsConnection(request), request.ServerGroupId.Value, cancellationToken);
+            }
+            catch (Exception exception)
+            {
+                return Results.BadRequest(new { message = BuildCmsImportError(exception, request) });
+            }
+
+            var existing = await db.Servers.AsNoTracking().ToListAsync(cancellationToken);
+            var existingNames = existing.Select(item => item.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var existingSignatures = existing.Select(BuildServerKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var credentialProtector = protection.CreateProtector("DatabaseMonitor.ServerCredentials.v1");
+            var imported = new List<ServerTarget>();
+            var skipped = 0;
+
+            foreach (var registration in registrations)
+            {
+                var target = new ServerTarget
+                {
+                    Name = ReserveUniqueName(registration.Name, existingNames),
+                    Engine = DatabaseEngine.SqlServer,
+                    Host = registration.Host,
+                    Port = registration.Port,
+                    DatabaseName = "master",
+                    Environment = string.IsNullOrWhiteSpace(request.Environment) ? "lab" : request.Environment.Trim().ToLowerInvariant(),
+                    AuthenticationMode = importedMode,
+                    CredentialReference = importedMode == "username-password" ? "local-protected" : null,
+                    Enabled = true
+                };
+                if (!existingSignatures.Add(BuildServerKey(target)))
+                {
+                    skipped++;
+                    continue;
+                }
+
+                existingNames.Add(target.Name);
+                imported.Add(target);
+                db.Servers.Add(target);
+                if (importedMode == "username-password")
+                {
+                    db.ServerCredentials.Add(new ServerCredential
+                    {
+                        ServerTargetId = target.Id,
+                        ProtectedUsername = credentialProtector.Protect(request.ImportedUsername.Trim()),
+                        ProtectedPassword = credentialProtector.Protect(request.ImportedPassword!)
+                    });
+                }
+            }
+
+            await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+            await db.SaveChangesAsync(cancellationToken);
+            await transaction.CommitAsync(cancellationToken);
+            return Results.Created("/api/servers", new
+            {
+                importedCount = imported.Count,
+                skippedDuplicates = skipped,
+                cmsRegistrations = registrations.Count,
+                imported = imported.Select(item => new { item.Id, item.Name, item.Host, item.Port })
+            });
+        }
+
+        internal async Task<IResult> ImportServers(ImportServersRequest request, AppDbContext db, IDataProtectionProvider protection, DatabaseMonitor.Api.LicenseEntitlementService licensing, CancellationToken cancellationToken) {
+            if (request.Rows.Count is < 1 or > 5000)
+            {
+                return Results.ValidationProblem(new Dictionary<string, string[]> { ["rows"] = ["Import between 1 and 5,000 server rows."] });
+            }
+
+            var existing = await db.Servers.AsNoTracking().ToListAsync(cancellationToken);
+            if (licensing.IsFreeEdition)
+            {
+                return Results.Conflict(new { message = "Bulk server import is unavailable after the Evaluation expires. Free Edition retains the existing estate and monitors up to two instances; edit or delete existing instances, or activate Professional." });
+            }
+            var existingNames = existing.Select(item => item.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var existingSignatures = existing.Select(BuildServerKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var credentialProtector = protection.CreateProtector("DatabaseMonitor.ServerCredentials.v1");
+            var errors = new List<string>();
+            var imported = new List<ServerTarget>();
+            var skipped = 0;
+
+            for (var index = 0; index < request.Rows.Count; index++)
+            {
+                var row = request.Rows[index];
+                var rowNumber = index + 2;
+                var name = row.Name?.Trim() ?? "";
+                var host = row.Host?.Trim() ?? "";
+                if (name.Length == 0 || host.Length == 0 || row.Port is < 1 or > 65535)
+                {
+                    errors.Add($"Row {rowNumber}: name, host, and a port from 1 to 65535 are required.");
+                    continue;
+                }
+
+                var databaseName = string.IsNullOrWhiteSpace(row.DatabaseName)
+                    ? row.Engine switch
+                    {
+                        DatabaseEngine.SqlServer => "master",
+                        DatabaseEngine.PostgreSql => "postgres",
+                        DatabaseEngine.MySql => "mysql",
+                        _ => ""
+                    }
+                    : row.DatabaseName.Trim();
+                if (row.Engine == DatabaseEngine.Oracle && databaseName.Length == 0)
+                {
+                    errors.Add($"Row {rowNumber}: Oracle requires a service or PDB name.");
+                    continue;
+                }
+
+                var username = row.Username?.Trim() ?? "";
+                var password = row.Password ?? "";
+                if ((username.Length == 0) != (password.Length == 0))
+                {
+                    errors.Add($"Row {rowNumber}: provide both username and password, or leave both blank.");
+                    continue;
+                }
+                if (existingNames.Contains(name))
+                {
+                    errors.Add($"Row {rowNumber}: a server named '{name}' already exists.");
+                    continue;
+                }
+
+                var target = new ServerTarget
+                {
+                    Name = name,
+                    Engine = row.Engine,
+                    Host = host,
+                    Port = row.Port,
+                    DatabaseName = databaseName,
+                    Environment = string.IsNullOrWhiteSpace(row.Environment) ? "lab" : row.Environment.Trim().ToLowerInvariant(),
+                    AuthenticationMode = username.Length > 0 ? "username-password" : (row.Engine == DatabaseEngine.SqlServer ? "integrated" : "none"),
+                    CredentialReference = username.Length > 0 ? "local-protected" : null,
+                    Enabled = row.Enabled
+                };
+                var signature = BuildServerKey(target);
+                if (!existingSignatures.Add(signature))
+                {
+                    skipped++;
+                    continue;
+                }
+                existingNames.Add(name);
+                imported.Add(target);
+                db.Servers.Add(target);
+                if (username.Length > 0)
+                {
+                    db.ServerCredentials.Add(new ServerCredential
+                    {
+                        ServerTargetId = target.Id,
+                        ProtectedUsername = credentialProtector.Protect(username),
+                        ProtectedPassword = credentialProtector.Protect(password)
+                    });
+                }
+            }
+
+            await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+            await db.SaveChangesAsync(cancellationToken);
+            await transaction.CommitAsync(cancellationToken);
+            return Results.Created("/api/servers", new
+            {
+                importedCount = imported.Count,
+                skippedDuplicates = skipped,
+                invalidRows = errors.Count,
+                errors = errors.Take(100),
+                imported = imported.Select(item => new { item.Id, item.Name, item.Engine, item.Host, item.Port })
+            });
+        }
+
+        internal async Task<IResult> UpdateServer(Guid id, ServerRequest request, AppDbContext db, DatabaseMonitor.Api.LicenseEntitlementService licensing) {
+            var validation = ValidateServerRequest(request);
+            if (validation is not null) return validation;
+
+            var target = await db.Servers.SingleOrDefaultAsync(item => item.Id == id);
+            if (target is null) return Results.NotFound();
+            var name = request.Name.Trim();
+            if (await db.Servers.AnyAsync(item => item.Id != id && item.Name == name))
+                return Results.Conflict(new { message = $"A server named '{name}' already exists." });
+            if (licensing.IsFreeEdition
+                && request.Enabled && !target.Enabled
+                && await db.Servers.CountAsync(item => item.Id != id && item.Enabled) >= 2)
+            {
+                return Results.Conflict(new { message = "Free Edition already has two monitored instances. Pause one of those instances before enabling this one." });
+            }
+
+            target.Name = name;
+            target.Engine = request.Engine;
+            target.Host = request.Host.Trim();
+            target.Port = request.Port;
+            target.DatabaseName = request.DatabaseName?.Trim() ?? "";
+            target.Environment = request.Environment?.Trim() ?? "lab";
+            target.AuthenticationMode = request.AuthenticationMode.Trim().ToLowerInvariant();
+            target.Enabled = request.Enabled;
+            await db.SaveChangesAsync();
+            return Results.Ok(target);
+        }
+
+        internal async Task<IResult> DeleteServer(Guid id, AppDbContext db) {
+            var target = await db.Servers.SingleOrDefaultAsync(item => item.Id == id);
+            if (target is null) return Results.NotFound();
+            await db.HealthObservations.Where(item => item.ServerTargetId == id).ExecuteDeleteAsync();
+            db.Servers.Remove(target);
+            await db.SaveChangesAsync();
+            return Results.NoContent();
+        }
+
+        internal async Task<IResult> GetCredentialStatus2(Guid id, AppDbContext db, IDataProtectionProvider protection) {
+            if (!await db.Servers.AnyAsync(item => item.Id == id))
+                return Results.NotFound();
+            var credential = await db.ServerCredentials.AsNoTracking().SingleOrDefaultAsync(item => item.ServerTargetId == id);
+            if (credential is null)
+                return Results.Ok(new { hasCredential = false, username = "", updatedAt = (DateTimeOffset?)null });
+
+            try
+            {
+                var secretProtector = protection.CreateProtector("DatabaseMonitor.ServerCredentials.v1");
+                return Results.Ok(new
+                {
+                    hasCredential = true,
+                    username = secretProtector.Unprotect(credential.ProtectedUsername),
+                    updatedAt = credential.UpdatedAt
+                });
+            }
+            catch (CryptographicException)
+            {
+                return Results.Problem("The stored credential cannot be decrypted with the current data-protection key.", statusCode: StatusCodes.Status500InternalServerError);
+            }
+        }
+
+        internal async Task<IResult> SaveCredential(Guid id, ConnectionCredentialRequest request, AppDbContext db, IDataProtectionProvider protection) {
+            var server = await db.Servers.SingleOrDefaultAsync(item => item.Id == id);
+            if (server is null)
+                return Results.NotFound();
+            if (string.IsNullOrWhiteSpace(request.Username) || string.IsNullOrEmpty(request.Password))
+            {
+                return Results.ValidationProblem(new Dictionary<string, string[]>
+                {
+                    ["credential"] = ["Username and password are required."]
+                });
+            }
+
+            var secretProtector = protection.CreateProtector("DatabaseMonitor.ServerCredentials.v1");
+            var credential = await db.ServerCredentials.SingleOrDefaultAsync(item => item.ServerTargetId == id);
+            if (credential is null)
+            {
+                credential = new ServerCredential
+                {
+                    ServerTargetId = id,
+                    ProtectedUsername = secretProtector.Protect(request.Username.Trim()),
+                    ProtectedPassword = secretProtector.Protect(request.Password)
+                };
+                db.ServerCredentials.Add(credential);
+            }
+            else
+            {
+                credential.ProtectedUsername = secretProtector.Protect(request.Username.Trim());
+                credential.ProtectedPassword = secretProtector.Protect(request.Password);
+                credential.UpdatedAt = DateTimeOffset.UtcNow;
+            }
+            server.AuthenticationMode = "username-password";
+            server.CredentialReference = "local-protected";
+            await db.SaveChangesAsync();
+            return Results.Ok(new { hasCredential = true, username = request.Username.Trim(), updatedAt = credential.UpdatedAt });
+        }
+
+        internal async Task<IResult> DeleteCredential(Guid id, AppDbContext db) {
+            var server = await db.Servers.SingleOrDefaultAsync(item => item.Id == id);
+            if (server is null)
+                return Results.NotFound();
+            var credential = await db.ServerCredentials.SingleOrDefaultAsync(item => item.ServerTargetId == id);
+            if (credential is not null)
+                db.ServerCredentials.Remove(credential);
+            server.CredentialReference = null;
+            if (server.AuthenticationMode == "username-password")
+                server.AuthenticationMode = "none";
+            await db.SaveChangesAsync();
+            return Results.NoContent();
+        }
+
+        internal IResult GetHealthStatus() => Results.Ok(new { status = "healthy" });
+
+        internal async Task<IResult> GetServerHealthHistory(Guid id, AppDbContext db, LicenseEntitlementService licensing) {
+            if (!await db.Servers.AnyAsync(item => item.Id == id))
+            {
+                return Results.NotFound();
+            }
+            var observations = await db.HealthObservations.AsNoTracking()
+                .Where(item => item.ServerTargetId == id && (!licensing.IsFreeEdition || item.ObservedAt >= DateTimeOffset.UtcNow.AddHours(-24)))
+                .ToListAsync();
+            var timeline = observations
+                .OrderByDescending(item => item.ObservedAt)
+                .GroupBy(item => item.CheckId)
+                .Select(group => group.First());
+            return Results.Ok(timeline);
+        }
+
+        internal async Task<IResult> StartEstateRefresh(AppDbContext db, IRefreshQueue queue, ClaimsPrincipal principal, CancellationToken cancellationToken) {
+            var existing = (await db.RefreshRuns.AsNoTracking()
+                .Where(item => item.ServerTargetId == null && (item.State == RefreshState.Pending || item.State == RefreshState.Running))
+                .ToListAsync(cancellationToken))
+                .OrderByDescending(item => item.RequestedAt)
+                .FirstOrDefault();
+            if (existing is not null)
+            {
+                return Results.Conflict(new { error = "An estate refresh is already running.", estateRefreshId = existing.Id });
+            }
+            var run = new RefreshRun { RequestedBy = principal.Identity?.Name ?? "unknown" };
+            db.RefreshRuns.Add(run);
+            await db.SaveChangesAsync(cancellationToken);
+            await queue.EnqueueAsync(new RefreshWorkItem(run.Id), cancellationToken);
+            return Results.Accepted($"/api/refresh-runs/{run.Id}", new { refreshRunId = run.Id, state = run.State });
+        }
+
+        internal async Task<IResult> QueueServerRefresh(Guid id, AppDbContext db, IRefreshQueue queue, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken) {
+            var target = await db.Servers.AsNoTracking().SingleOrDefaultAsync(item => item.Id == id, cancellationToken);
+            if (target is null)
+            {
+                return Results.NotFound();
+            }
+            if (licensing.IsFreeEdition && !target.Enabled)
+            {
+                return Results.Conflict(new { error = "This instance is retained but paused under Free Edition. Enable it in place of a monitored instance, or activate Professional." });
+            }
+            var run = new RefreshRun
+            {
+                ServerTargetId = id,
+                RequestedBy = principal.Identity?.Name ?? "unknown",
+            };
+            db.RefreshRuns.Add(run);
+            await db.SaveChangesAsync(cancellationToken);
+            await queue.EnqueueAsync(new RefreshWorkItem(run.Id), cancellationToken);
+            return Results.Accepted($"/api/refresh-runs/{run.Id}", new { refreshRunId = run.Id, state = run.State });
+        }
+
+        internal async Task<IResult> GetRefreshRun(Guid id, AppDbContext db) =>
+            await db.RefreshRuns.AsNoTracking().SingleOrDefaultAsync(item => item.Id == id) is { } run
+                ? Results.Ok(run)
+                : Results.NotFound();
+
+        internal async Task<IResult> GetLatestRefreshRun(AppDbContext db) =>
+            (await db.RefreshRuns.AsNoTracking().ToListAsync())
+                .OrderByDescending(item => item.RequestedAt).FirstOrDefault() is { } run
+                ? Results.Ok(run)
+                : Results.NoContent();
     }
 }

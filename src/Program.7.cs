@@ -398,62 +398,6 @@ endpoints.MapPost("/servers/preview-connection-string", async (
         }
     })
         .RequireAuthorization();
-
-endpoints.MapGet("/server-lookups/by-id/{id:guid}", async (
-        Guid id,
-        string checkId,
-        AppDbContext db,
-        ThresholdService thresholds,
-        CancellationToken cancellationToken) =>
-    {
-        var server = await db.Servers
-            .AsNoTracking()
-            .SingleOrDefaultAsync(item => item.Id == id, cancellationToken);
-        if (server is null)
-        {
-            return Results.NotFound();
-        }
-
-        var definition = ThresholdService.Catalog.SingleOrDefault(item => item.CheckId == checkId);
-        var payload = await thresholds.PayloadAsync(server.Environment, cancellationToken);
-        var item = payload.Checks.SingleOrDefault(check => check.CheckId == checkId);
-        var overrides = await db.ServerThresholdOverrides
-            .AsNoTracking()
-            .Where(item => item.ServerTargetId == id && item.CheckId == checkId)
-            .ToListAsync(cancellationToken);
-        var suppression = await db.CheckSuppressions
-            .AsNoTracking()
-            .SingleOrDefaultAsync(item => item.ServerTargetId == id && item.CheckId == checkId, cancellationToken);
-
-        return Results.Ok(new
-        {
-            serverId = id,
-            engine = server.Engine,
-            checkId,
-            checkLabel = definition?.Label ?? checkId,
-            thresholdCapable = definition is not null,
-            fields = item?.Fields.Select(field => new
-            {
-                field.Key,
-                field.Label,
-                field.Value,
-                field.WarningValue,
-                field.CriticalValue,
-                field.MinThreshold,
-                field.Unit,
-                field.HasOverride
-            }).ToArray() ?? Array.Empty<object>(),
-            suppression = suppression is null ? null : new
-            {
-                suppression.Reason,
-                suppression.CreatedBy,
-                suppression.CreatedAt,
-                suppression.ExpiresAt,
-                active = suppression.ExpiresAt is null || suppression.ExpiresAt > DateTimeOffset.UtcNow
-            }
-        });
-    })
-        .RequireAuthorization();
 }
 
 record LoginRequest(string? Email, string? Password);

@@ -9,11 +9,20 @@ public partial class Program
     {
         public Guid requestedServerId;
         public Dictionary<Guid, string> serverNames = new();
+
+        /// <summary>The exclusion with its server's name; a rule for all servers has none.</summary>
+        public object ProjectExclusion(JobNameExclusion item) => new
+        {
+            item.Id, item.Environment, item.ServerTargetId,
+            ServerName = item.ServerTargetId is { } id ? serverNames.GetValueOrDefault(id) : null,
+            item.Engine, item.CheckId, item.MatchType, item.MatchText, item.Reason, item.Enabled,
+            item.CreatedBy, item.CreatedAt, item.UpdatedAt
+        };
     }
 
     private sealed partial class EndpointHandlers
     {
-        internal static async Task<IResult> refreshExclusionsAsync(
+        internal async Task<IResult> ResolveEnvironmentTarget(
             IDbContextFactory<AppDbContext> factory,
             DatabaseEngine? engine,
             CancellationToken token,
@@ -54,7 +63,7 @@ public partial class Program
             return Results.Ok(exclusions.Select(listContext.ProjectExclusion));
         }
 
-        internal static async Task<IResult> createResourceJobExclusionAsync(
+        internal async Task<IResult> SaveJobNameExclusion(
             ClaimsPrincipal principal,
             JobNameExclusionRequest request,
             IDbContextFactory<AppDbContext> factory,

@@ -327,5 +327,272 @@ public partial class Program
                 .OrderByDescending(item => item.RequestedAt)
                 .Take(100));
         }
+
+        internal async Task<IResult> GetCredentialEstate(CredentialManagerService credentials, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("credentials.manage"))
+            {
+                return Results.Json(new { error = "Credential Manager requires the credentials.manage entitlement." }, statusCode: 403);
+            }
+            return Results.Ok(await credentials.CachedAsync(cancellationToken));
+        }
+
+        internal async Task<IResult> ScanCredentials(CredentialManagerService credentials, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("credentials.manage"))
+            {
+                return Results.Json(new { error = "Credential Manager requires the credentials.manage entitlement." }, statusCode: 403);
+            }
+            return Results.Ok(await credentials.ScanAsync(cancellationToken));
+        }
+
+        internal async Task<IResult> ApplyCredentialBulkAction2(CredentialBulkActionRequest request, CredentialManagerService credentials, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("credentials.manage"))
+            {
+                return Results.Json(new { error = "Credential Manager requires the credentials.manage entitlement." }, statusCode: 403);
+            }
+            try
+            {
+                return Results.Ok(await credentials.ApplyAsync(request.Action, request.Username, request.Password, request.ServerIds, principal.Identity?.Name ?? "unknown", cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> GetPatchConfiguration(EstatePatchingService patching, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("patching.manage"))
+            {
+                return Results.Json(new { error = "Estate Patching requires the patching.manage entitlement." }, statusCode: 403);
+            }
+            return Results.Ok(await patching.ConfigurationAsync(cancellationToken));
+        }
+
+        internal async Task<IResult> SavePatchConfiguration(PatchConfigurationRequest request, EstatePatchingService patching, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("patching.manage"))
+            {
+                return Results.Forbid();
+            }
+            if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator"))
+            {
+                return Results.Json(new { error = "Your role cannot configure the patch source." }, statusCode: 403);
+            }
+            try
+            {
+                return Results.Ok(await patching.SaveConfigurationAsync(request.SourceMode, request.InstallerPath, request.StagingPath, cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> AssessPatching(EstatePatchingService patching, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("patching.manage"))
+            {
+                return Results.Forbid();
+            }
+            return Results.Ok(await patching.AssessAsync(cancellationToken));
+        }
+
+        internal async Task<IResult> RunPatchPreflight2(PatchPreflightRequest request, EstatePatchingService patching, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("patching.manage"))
+            {
+                return Results.Forbid();
+            }
+            if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator") && !principal.IsInRole("deployment_operator"))
+            {
+                return Results.Json(new { error = "Your role is not authorized to run patching preflight." }, statusCode: 403);
+            }
+            try
+            {
+                return Results.Ok(await patching.PreflightAsync(request.ServerIds, principal.Identity?.Name ?? "unknown", cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> GetPatchPreflightHistory(EstatePatchingService patching, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("patching.manage"))
+            {
+                return Results.Forbid();
+            }
+            return Results.Ok(await patching.HistoryAsync(cancellationToken));
+        }
+
+        internal async Task<IResult> SaveServerCheckPolicy(Guid id, string checkId, ServerCheckPolicyRequest request, AppDbContext db, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        {
+            var name = principal.Identity?.Name ?? "unknown";
+            if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator")) return Results.Forbid();
+            var target = await db.Servers.AsNoTracking().SingleOrDefaultAsync(item => item.Id == id, cancellationToken);
+            var definition = ThresholdService.Catalog.SingleOrDefault(item => item.Engine == target?.Engine && item.CheckId == checkId);
+            if (target is null || definition is null) return Results.NotFound();
+            foreach (var (key, value) in request.Overrides ?? [])
+            {
+                var field = definition.Fields.SingleOrDefault(item => item.Key == key);
+                if (field is null) return Results.BadRequest(new { error = "Unknown numeric setting." });
+                if (!double.IsFinite(value) || value < field.Minimum || value > field.Maximum)
+                    return Results.BadRequest(new { error = $"{field.Label} must be between {field.Minimum} and {field.Maximum} {field.Unit}." });
+                var existing = await db.ServerThresholdOverrides.SingleOrDefaultAsync(item => item.ServerTargetId == id && item.CheckId == checkId && item.FieldKey == key, cancellationToken);
+                if (existing is null) db.ServerThresholdOverrides.Add(new() { ServerTargetId = id, CheckId = checkId, FieldKey = key, Value = value });
+                else
+                {
+                    existing.Value = value;
+                    existing.UpdatedAt = DateTimeOffset.UtcNow;
+                }
+            }
+            // SuppressFor is a duration such as "04:00:00", "indefinite" for no end, or "none" to
+            // lift the suppression.
+            if (request.SuppressFor is { } suppressFor)
+            {
+                var existing = await db.CheckSuppressions.SingleOrDefaultAsync(item => item.ServerTargetId == id && item.CheckId == checkId, cancellationToken);
+                var text = suppressFor.Trim().ToLowerInvariant();
+                if (text is "none" or "")
+                {
+                    if (existing is not null) db.CheckSuppressions.Remove(existing);
+                }
+                else
+                {
+                    DateTimeOffset? expiresAt = null;
+                    if (text != "indefinite")
+                    {
+                        if (!TimeSpan.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, out var duration) || duration <= TimeSpan.Zero)
+                            return Results.BadRequest(new { error = "Suppress for a duration such as 04:00:00, indefinite, or none." });
+                        expiresAt = DateTimeOffset.UtcNow + duration;
+                    }
+                    if (existing is null) db.CheckSuppressions.Add(new() { ServerTargetId = id, CheckId = checkId, ExpiresAt = expiresAt, Reason = request.Reason?.Trim() ?? "", CreatedBy = name });
+                    else
+                    {
+                        existing.ExpiresAt = expiresAt;
+                        existing.Reason = request.Reason?.Trim() ?? "";
+                        existing.CreatedBy = name;
+                        existing.CreatedAt = DateTimeOffset.UtcNow;
+                    }
+                }
+            }
+            await db.SaveChangesAsync(cancellationToken);
+            return Results.Ok(new { saved = true });
+        }
+
+        internal async Task<IResult> GetThresholdPayload(string? environment, ThresholdService thresholds, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("thresholds.customize"))
+            {
+                return Results.Json(new { error = "Custom thresholds require the thresholds.customize entitlement." }, statusCode: 403);
+            }
+            try
+            {
+                return Results.Ok(await thresholds.PayloadAsync(environment ?? "default", cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> SaveThresholds(string environment, ThresholdSaveRequest request, ThresholdService thresholds, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("thresholds.customize"))
+            {
+                return Results.Forbid();
+            }
+            if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator"))
+            {
+                return Results.Json(new { error = "Your role cannot modify alert thresholds." }, statusCode: 403);
+            }
+            try
+            {
+                return Results.Ok(await thresholds.SaveAsync(environment, request.Values, cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> ResetThresholds(string environment, ThresholdService thresholds, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        {
+            if (!licensing.Has("thresholds.customize"))
+            {
+                return Results.Forbid();
+            }
+            if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator"))
+            {
+                return Results.Json(new { error = "Your role cannot reset alert thresholds." }, statusCode: 403);
+            }
+            try
+            {
+                return Results.Ok(await thresholds.ResetAsync(environment, cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message });
+            }
+        }
+
+        internal async Task<IResult> GetServerCheckThreshold(
+            Guid id,
+            string checkId,
+            AppDbContext db,
+            ThresholdService thresholds,
+            CancellationToken cancellationToken)
+        {
+            var server = await db.Servers
+                .AsNoTracking()
+                .SingleOrDefaultAsync(item => item.Id == id, cancellationToken);
+            if (server is null)
+            {
+                return Results.NotFound();
+            }
+
+            var definition = ThresholdService.Catalog.SingleOrDefault(item => item.Engine == server.Engine && item.CheckId == checkId);
+            var payload = await thresholds.PayloadAsync(server.Environment, cancellationToken);
+            var item = payload.Checks.SingleOrDefault(check => check.Engine == server.Engine && check.CheckId == checkId);
+            var overrides = await db.ServerThresholdOverrides
+                .AsNoTracking()
+                .Where(item => item.ServerTargetId == id && item.CheckId == checkId)
+                .ToListAsync(cancellationToken);
+            var suppression = await db.CheckSuppressions
+                .AsNoTracking()
+                .SingleOrDefaultAsync(item => item.ServerTargetId == id && item.CheckId == checkId, cancellationToken);
+
+            return Results.Ok(new
+            {
+                serverId = id,
+                engine = server.Engine,
+                checkId,
+                checkLabel = definition?.Label ?? checkId,
+                thresholdCapable = definition is not null,
+                fields = item?.Fields.Select(field => new
+                {
+                    field.Key,
+                    field.Label,
+                    field.Value,
+                    ServerValue = overrides.SingleOrDefault(value => value.FieldKey == field.Key)?.Value,
+                    field.DefaultValue,
+                    field.Minimum,
+                    field.Maximum,
+                    field.Unit,
+                    field.Overridden
+                }).ToArray() ?? Array.Empty<object>(),
+                suppression = suppression is null ? null : new
+                {
+                    suppression.Reason,
+                    suppression.CreatedBy,
+                    suppression.CreatedAt,
+                    suppression.ExpiresAt,
+                    active = suppression.ExpiresAt is null || suppression.ExpiresAt > DateTimeOffset.UtcNow
+                }
+            });
+        }
     }
 }

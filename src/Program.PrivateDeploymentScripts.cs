@@ -8,9 +8,9 @@ using Microsoft.EntityFrameworkCore;
 
 public partial class Program
 {
-    private static void MapPrivateDeploymentScripts(WebApplication app)
+    private sealed partial class EndpointHandlers
     {
-        app.MapGet("/api/scripts", async (DatabaseEngine engine, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> GetScripts(DatabaseEngine engine, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, LicenseEntitlementService licensing)
         {
             if (!licensing.Has("scripts.manage")) return Results.Forbid();
             var user = await users.GetUserAsync(principal);
@@ -22,9 +22,9 @@ public partial class Program
             return Results.Ok(rows
                 .OrderByDescending(item => item.CreatedAt)
                 .Select(item => new { item.Id, item.GroupId, item.GroupName, item.Engine, item.Name, item.SizeBytes, item.CreatedAt }));
-        });
+        }
 
-        app.MapPost("/api/scripts", async (PrivateDeploymentScriptUploadRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, IDataProtectionProvider protection, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> UploadScripts(PrivateDeploymentScriptUploadRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, IDataProtectionProvider protection, LicenseEntitlementService licensing)
         {
             if (!licensing.Has("scripts.manage")) return Results.Forbid();
             var user = await users.GetUserAsync(principal);
@@ -46,15 +46,17 @@ public partial class Program
                 return Results.BadRequest(new { error = "A private script group may contain at most 25 MB." });
             var groupId = Guid.NewGuid();
             var protector = protection.CreateProtector("DatabaseMonitor.PrivateDeploymentScripts.v1");
-            var rows = sizedFiles.Select(file => new PrivateDeploymentScript(
-                user.Id, request.Engine, groupId, groupName, file.Name,
-                protector.Protect(file.Content), file.Size)).ToArray();
+            var rows = sizedFiles.Select(file => new PrivateDeploymentScript
+            {
+                OwnerUserId = user.Id, Engine = request.Engine, GroupId = groupId, GroupName = groupName, Name = file.Name,
+                ProtectedContent = protector.Protect(file.Content), SizeBytes = file.Size
+            }).ToArray();
             db.PrivateDeploymentScripts.AddRange(rows);
             await db.SaveChangesAsync();
             return Results.Ok(rows.Select(row => new { row.Id, row.GroupId, row.GroupName, row.Engine, row.Name, row.SizeBytes, row.CreatedAt }));
-        });
+        }
 
-        app.MapPatch("/api/scripts/groups/{groupId:guid}", async (Guid groupId, RenamePrivateDeploymentScriptGroupRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> RenameScriptGroup(Guid groupId, RenamePrivateDeploymentScriptGroupRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, LicenseEntitlementService licensing)
         {
             if (!licensing.Has("scripts.manage")) return Results.Forbid();
             var user = await users.GetUserAsync(principal);
@@ -68,9 +70,9 @@ public partial class Program
             foreach (var row in rows) row.GroupName = groupName;
             await db.SaveChangesAsync();
             return Results.NoContent();
-        });
+        }
 
-        app.MapDelete("/api/scripts/{id:guid}", async (Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> DeleteScript(Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users, AppDbContext db, LicenseEntitlementService licensing)
         {
             if (!licensing.Has("scripts.manage")) return Results.Forbid();
             var user = await users.GetUserAsync(principal);
@@ -80,30 +82,30 @@ public partial class Program
             db.PrivateDeploymentScripts.Remove(row);
             await db.SaveChangesAsync();
             return Results.NoContent();
-        });
+        }
 
-        app.MapPost("/api/deployments/execute", async (DeploymentExecuteRequest request, ClaimsPrincipal principal, AppDbContext db, DeploymentService deployments, LicenseEntitlementService licensing, CancellationToken cancellationToken) =>
+
+        internal async Task<IResult> ExecuteDeployment2(DeploymentExecuteRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DeploymentService deployments, LicenseEntitlementService licensing, CancellationToken cancellationToken)
         {
-            var requiredEntitlement = request.Mode == DeploymentMode.Save ? "scripts.manage" : "deployments.execute";
+            // A private script or script group needs scripts.manage; a package needs deployment.execute.
+            var requiredEntitlement = request.PackageKey.StartsWith("private", StringComparison.Ordinal) ? "scripts.manage" : "deployment.execute";
             if (!licensing.Has(requiredEntitlement))
                 return Results.Json(new { error = "The current license edition does not permit this script action." }, statusCode: StatusCodes.Status403Forbidden);
-            var userId = principal.UserId();
-            var grantedCapabilities = await db.UserScriptCapabilities
-                .Where(item => item.UserId == userId)
-                .Select(item => new { item.SourceDatabaseId, item.Engine, item.ScriptsEnabled })
-                .ToListAsync(cancellationToken);
-            var authorizedSources = grantedCapabilities
-                .Where(item => item.ScriptsEnabled)
-                .Select(item => item.SourceDatabaseId.ToString())
-                .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var authorizedEngines = grantedCapabilities
-                .Where(item => item.ScriptsEnabled)
-                .Select(item => item.Engine)
-                .ToHashSet();
-            var scriptEntitlement = licensing.Snapshot().Features.SingleOrDefault(item => item.Key == "scripts");
-            if (!authorizedSources.Contains(request.SourceId)) return Results.Forbid();
-            var results = await deployments.ExecuteAsync(request, principal, authorizedSources, authorizedEngines, scriptEntitlement, cancellationToken);
-            return Results.Ok(request.Mode == DeploymentMode.Save ? new { saved = results[0].Error is null, error = results[0].Error } : new { results });
-        });
+            if (!request.Confirmed) return Results.BadRequest(new { error = "Confirm the deployment before it runs." });
+            if (request.ServerIds is not { Length: > 0 }) return Results.BadRequest(new { error = "Select at least one server." });
+            var user = await users.GetUserAsync(principal);
+            if (user is null) return Results.Unauthorized();
+            var results = new List<DeploymentRun>();
+            try
+            {
+                foreach (var serverId in request.ServerIds.Distinct())
+                    results.Add(await deployments.ExecuteAsync(serverId, request.PackageKey, request.DatabaseContext, user.Email ?? user.Id.ToString(), user.Id, cancellationToken));
+            }
+            catch (ArgumentException exception)
+            {
+                return Results.BadRequest(new { error = exception.Message, results });
+            }
+            return Results.Ok(new { results });
+        }
     }
 }

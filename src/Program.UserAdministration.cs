@@ -5,9 +5,9 @@ using Microsoft.EntityFrameworkCore;
 
 public partial class Program
 {
-    private static void MapUserAdministration(WebApplication app)
+    private sealed partial class EndpointHandlers
     {
-        app.MapGet("/api/app/account", async (ClaimsPrincipal principal, UserManager<ApplicationUser> users) =>
+        internal async Task<IResult> GetCurrentUser(ClaimsPrincipal principal, UserManager<ApplicationUser> users)
         {
             var user = await users.GetUserAsync(principal);
             if (user is null) return Results.Unauthorized();
@@ -15,9 +15,9 @@ public partial class Program
             {
                 user.Id, user.Email, user.DisplayName, Roles = await users.GetRolesAsync(user)
             });
-        });
+        }
 
-        app.MapGet("/api/users", async (UserManager<ApplicationUser> users, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> ListUsers(UserManager<ApplicationUser> users, LicenseEntitlementService licensing)
         {
             var allUsers = await users.Users.OrderBy(item => item.Email).ToListAsync();
             var result = new List<object>();
@@ -38,9 +38,9 @@ public partial class Program
                 canManageUsers = licensing.Has("users.manage"),
                 edition = licensing.Snapshot().Edition
             });
-        });
+        }
 
-        app.MapPost("/api/users", async (CreateApplicationUserRequest request, UserManager<ApplicationUser> users, RoleManager<IdentityRole<Guid>> roles, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> CreateUser(CreateApplicationUserRequest request, UserManager<ApplicationUser> users, RoleManager<IdentityRole<Guid>> roles, LicenseEntitlementService licensing)
         {
             if (!licensing.Has("users.manage"))
                 return Results.Json(new { error = "Personal Edition is limited to the built-in administrator. Commercial Lite or Professional is required to add users." }, statusCode: StatusCodes.Status403Forbidden);
@@ -64,9 +64,9 @@ public partial class Program
                 return Results.ValidationProblem(created.Errors.ToDictionary(error => error.Code, error => new[] { error.Description }));
             await users.AddToRoleAsync(user, role.Key);
             return Results.Created($"/api/users/{user.Id}", new { user.Id, user.Email, user.DisplayName, Roles = new[] { role.Key }, Active = true });
-        });
+        }
 
-        app.MapPut("/api/users/{id:guid}", async (Guid id, UpdateApplicationUserRequest request, UserManager<ApplicationUser> users, RoleManager<IdentityRole<Guid>> roles, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> UpdateUser(Guid id, UpdateApplicationUserRequest request, UserManager<ApplicationUser> users, RoleManager<IdentityRole<Guid>> roles, LicenseEntitlementService licensing)
         {
             var user = await users.FindByIdAsync(id.ToString());
             if (user is null) return Results.NotFound();
@@ -92,9 +92,9 @@ public partial class Program
             if (!roleUpdate.Succeeded) return Results.ValidationProblem(roleUpdate.Errors.ToDictionary(error => error.Code, error => new[] { error.Description }));
             await users.UpdateSecurityStampAsync(user);
             return Results.Ok(new { user.Id, user.Email, user.DisplayName, Roles = new[] { role.Key }, Active = true, user.IsBuiltIn });
-        });
+        }
 
-        app.MapPost("/api/users/{id:guid}/password", async (Guid id, ResetApplicationUserPasswordRequest request, UserManager<ApplicationUser> users, LicenseEntitlementService licensing) =>
+        internal async Task<IResult> ResetUserPassword(Guid id, ResetApplicationUserPasswordRequest request, UserManager<ApplicationUser> users, LicenseEntitlementService licensing)
         {
             var user = await users.FindByIdAsync(id.ToString());
             if (user is null) return Results.NotFound();
@@ -105,6 +105,6 @@ public partial class Program
             if (!reset.Succeeded) return Results.ValidationProblem(reset.Errors.ToDictionary(error => error.Code, error => new[] { error.Description }));
             await users.UpdateSecurityStampAsync(user);
             return Results.NoContent();
-        });
+        }
     }
 }

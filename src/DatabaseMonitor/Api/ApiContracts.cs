@@ -12,6 +12,8 @@ public sealed record ServerRequest(
     string AuthenticationMode,
     bool Enabled = true);
 
+public sealed record SetupRequest(string Email, string DisplayName, string Password);
+public sealed record LoginRequest(string Email, string Password, bool RememberMe);
 public sealed record SignedManifestImport(string ManifestEnvelope);
 public sealed record DeploymentOwnershipProofRequest(string Challenge);
 

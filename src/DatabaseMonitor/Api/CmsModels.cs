@@ -14,3 +14,12 @@ public sealed record CmsRegistration(
 /// ServerCount is how many servers this folder holds.
 /// </summary>
 public sealed record CmsFolder(int Id, string Path, int ServerCount);
+
+/// <summary>
+/// The central management server to read, and how the servers imported from its folder sign in.
+/// </summary>
+public sealed record CmsImportRequest(
+    string Host, int Port, string DatabaseName,
+    string AuthenticationMode, string Username, string Password,
+    int? ServerGroupId, string ImportedAuthenticationMode, string ImportedUsername, string? ImportedPassword,
+    string? Environment);
