@@ -119,6 +119,7 @@ public partial class Program
         // Without a path or options, UseExceptionHandler needs the problem-details service
         // registered at 35 and throws at startup without it.
         app.UseExceptionHandler();
+        app.Use(handlers.SecurityHeadersMiddleware);
         // UseDefaultFiles only rewrites "/" to the default file, so it has to run before
         // UseStaticFiles serves it.
         app.UseDefaultFiles();
@@ -370,6 +371,22 @@ public partial class Program
                         CONSTRAINT "FK_DashboardPanels_CustomDashboards_DashboardId" FOREIGN KEY ("DashboardId") REFERENCES "CustomDashboards" ("Id") ON DELETE CASCADE
                     );
                     CREATE INDEX IF NOT EXISTS "IX_DashboardPanels_DashboardId_SortOrder" ON "DashboardPanels" ("DashboardId", "SortOrder");
+                    """);
+                // A job-name exclusion may name a server; deleting the server deletes its
+                // exclusions.
+                await db.Database.ExecuteSqlRawAsync("""
+                    CREATE TABLE IF NOT EXISTS "JobNameExclusions" (
+                        "Id" TEXT NOT NULL CONSTRAINT "PK_JobNameExclusions" PRIMARY KEY,
+                        "Environment" TEXT NOT NULL, "ServerTargetId" TEXT NULL, "Engine" INTEGER NULL,
+                        "CheckId" TEXT NOT NULL, "MatchType" TEXT NOT NULL, "MatchText" TEXT NOT NULL,
+                        "Reason" TEXT NOT NULL, "Enabled" INTEGER NOT NULL, "CreatedBy" TEXT NOT NULL,
+                        "CreatedAt" TEXT NOT NULL, "UpdatedAt" TEXT NOT NULL,
+                        CONSTRAINT "FK_JobNameExclusions_Servers_ServerTargetId"
+                            FOREIGN KEY ("ServerTargetId") REFERENCES "Servers" ("Id") ON DELETE CASCADE
+                    );
+                    CREATE INDEX IF NOT EXISTS "IX_JobNameExclusions_Enabled_Engine_Environment_ServerTargetId_CheckId"
+                        ON "JobNameExclusions" ("Enabled", "Engine", "Environment", "ServerTargetId", "CheckId");
+                    CREATE INDEX IF NOT EXISTS "IX_JobNameExclusions_ServerTargetId" ON "JobNameExclusions" ("ServerTargetId");
                     """);
                 // The primary key is owner plus report key, so favoriting the same report twice
                 // conflicts instead of adding a row.

@@ -486,10 +486,13 @@ public partial class Program {
             {
                 return Results.NotFound();
             }
+            // SQLite cannot compare DateTimeOffset values in a query, so the 24-hour window is
+            // applied after loading.
             var observations = await db.HealthObservations.AsNoTracking()
-                .Where(item => item.ServerTargetId == id && (!licensing.IsFreeEdition || item.ObservedAt >= DateTimeOffset.UtcNow.AddHours(-24)))
+                .Where(item => item.ServerTargetId == id)
                 .ToListAsync();
             var timeline = observations
+                .Where(item => !licensing.IsFreeEdition || item.ObservedAt >= DateTimeOffset.UtcNow.AddHours(-24))
                 .OrderByDescending(item => item.ObservedAt)
                 .GroupBy(item => item.CheckId)
                 .Select(group => group.First());

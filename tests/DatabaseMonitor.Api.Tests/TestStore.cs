@@ -56,5 +56,8 @@ public sealed class TestStore : IDisposable
         return services.BuildServiceProvider();
     }
 
-    public void Dispose() => Directory.Delete(Folder, recursive: true);
+    public void Dispose()
+    {
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, recursive: true);
+    }
 }
