@@ -2,28 +2,14 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DatabaseMonitor.Api;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DatabaseMonitor.Api.Tests;
 
 public sealed class LicensingTests
 {
-    private static LicenseEntitlementService Service(TestStore store, string? serviceUrl = null)
-    {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Database:Path"] = Path.Combine(store.Folder, "store.db"),
-            ["Licensing:ServiceUrl"] = serviceUrl
-        }).Build();
-        var services = new ServiceCollection().AddLogging();
-        services.AddHttpClient("licensing")
-            .ConfigurePrimaryHttpMessageHandler(() => ConnectedServiceHttp.CreatePrimaryHandler(configuration))
-            .AddHttpMessageHandler(provider => new ConnectedServiceRetryHandler(configuration,
-                provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConnectedServiceRetryHandler>>(), "License"));
-        return new LicenseEntitlementService(configuration, new SystemLicenseClock(), new ProductReleaseInfo(),
-            services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>());
-    }
+    private static LicenseEntitlementService Service(TestStore store, string? serviceUrl = null) =>
+        store.Services(new() { ["Licensing:ServiceUrl"] = serviceUrl }).GetRequiredService<LicenseEntitlementService>();
 
     [Fact]
     public void ANewInstallationIsFreeEditionWithEveryLicensedFeatureRefused()

@@ -47,8 +47,13 @@ public sealed class TestStore : IDisposable
         services.AddDbContextFactory<AppDbContext>(options => ApplicationStorageBootstrap.Configure(options, ApplicationDatabaseProvider.Sqlite, ConnectionString), ServiceLifetime.Singleton);
         services.AddSignalR();
         services.AddHttpClient("pushover");
+        foreach (var (client, label) in new[] { ("licensing", "License"), ("updates", "Updates") })
+            services.AddHttpClient(client)
+                .ConfigurePrimaryHttpMessageHandler(() => ConnectedServiceHttp.CreatePrimaryHandler(configuration))
+                .AddHttpMessageHandler(provider => new ConnectedServiceRetryHandler(configuration,
+                    provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConnectedServiceRetryHandler>>(), label));
         services.AddSingleton<ConnectionProbeService>().AddSingleton<ILicenseClock, SystemLicenseClock>()
-            .AddSingleton<IProductReleaseInfo, ProductReleaseInfo>().AddSingleton<LicenseEntitlementService>()
+            .AddSingleton<IProductReleaseInfo, ProductReleaseInfo>().AddSingleton<LicenseEntitlementService>().AddSingleton<UpdateService>()
             .AddSingleton<ApplicationMaintenanceState>().AddSingleton<IRefreshQueue, RefreshQueue>()
             .AddSingleton<INotificationSender, SmtpNotificationSender>().AddSingleton<INotificationSender, PushoverNotificationSender>()
             .AddScoped<EngineHealthCheckService>().AddScoped<AlertEvaluationService>().AddScoped<ThresholdService>()

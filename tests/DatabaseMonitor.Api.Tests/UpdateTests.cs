@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json;
 using DatabaseMonitor.Api;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DatabaseMonitor.Api.Tests;
@@ -19,18 +18,11 @@ public sealed class UpdateTests
         {
             var keyFile = Path.Combine(Store.Folder, "update-signing.key");
             Stub = new Stub("update_service.py", "--public-key-out", keyFile);
-            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            Service = Store.Services(new()
             {
-                ["Database:Path"] = Path.Combine(Store.Folder, "store.db"),
                 ["Updates:ServiceUrl"] = Stub.Url,
                 ["Updates:SigningPublicKey"] = File.ReadAllText(keyFile)
-            }).Build();
-            var services = new ServiceCollection().AddLogging();
-            services.AddHttpClient("updates")
-                .ConfigurePrimaryHttpMessageHandler(() => ConnectedServiceHttp.CreatePrimaryHandler(configuration))
-                .AddHttpMessageHandler(provider => new ConnectedServiceRetryHandler(configuration,
-                    provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ConnectedServiceRetryHandler>>(), "Updates"));
-            Service = new UpdateService(configuration, new ProductReleaseInfo(), services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>());
+            }).GetRequiredService<UpdateService>();
         }
 
         public Task<string> ManifestAsync() => new HttpClient().GetStringAsync(Stub.Url + "/api/updates/manifest");
