@@ -66,6 +66,26 @@ public sealed class LicensingTests
     }
 
     [Fact]
+    public async Task AServiceThatNeverAnswersIsReportedAsNotReached()
+    {
+        using var store = new TestStore();
+        // Accepts connections into its backlog and never answers them.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        var licensing = store.Services(new()
+        {
+            ["Licensing:ServiceUrl"] = $"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}",
+            ["ConnectedServices:AttemptTimeoutSeconds"] = "1",
+            ["ConnectedServices:Retries"] = "0"
+        }).GetRequiredService<LicenseEntitlementService>();
+
+        var refused = await Assert.ThrowsAsync<LicenseValidationException>(() => licensing.ActivateOnlineAsync("ABCD-1234", CancellationToken.None));
+
+        Assert.StartsWith("The license service could not be reached: ", refused.Message);
+        silent.Stop();
+    }
+
+    [Fact]
     public void DeactivatingWithoutALicenseIsRefused()
     {
         using var store = new TestStore();

@@ -270,6 +270,10 @@ public sealed class ConnectedServiceRetryHandler(IConfiguration configuration, I
             {
                 logger.LogWarning("{Service} service request failed: {Message}; retrying.", label, exception.Message);
             }
+            catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                throw new HttpRequestException($"The {label.ToLowerInvariant()} service did not answer within {attemptTimeout.TotalSeconds} seconds.", exception);
+            }
             await Task.Delay(TimeSpan.FromSeconds(attempt + 1), cancellationToken);
         }
     }
