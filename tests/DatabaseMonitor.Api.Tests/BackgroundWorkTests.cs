@@ -76,6 +76,34 @@ public sealed class BackgroundWorkTests
     }
 
     [Fact]
+    public async Task ADeliveryAStopLeftSendingIsSentWhenTheWorkerStartsAgain()
+    {
+        using var store = new TestStore();
+        using var pushover = new Stub("pushover_api.py");
+        await using var services = store.Services(new() { ["Pushover:ApiUrl"] = pushover.Url + "/1/messages.json" });
+        await using var database = await store.MigratedAsync();
+        var channels = services.CreateScope().ServiceProvider.GetRequiredService<NotificationChannelService>();
+        var phone = await channels.SaveAsync(null, new("Phone", NotificationChannelType.Pushover, true, null, Pushover, null, Token, User), CancellationToken.None);
+        await channels.QueueTestAsync(phone.Id, new NotificationTestRequest("Interrupted", "Sent after the restart"), CancellationToken.None);
+        // As the worker leaves it when the host stops in the middle of the send.
+        (await database.NotificationDeliveries.SingleAsync()).State = NotificationDeliveryState.Sending;
+        await database.SaveChangesAsync();
+        var worker = ActivatorUtilities.CreateInstance<NotificationWorker>(services);
+
+        await worker.StartAsync(CancellationToken.None);
+        var state = NotificationDeliveryState.Sending;
+        for (var wait = 0; wait < 100 && state != NotificationDeliveryState.Sent; wait++)
+        {
+            await Task.Delay(100);
+            state = (await database.NotificationDeliveries.AsNoTracking().SingleAsync()).State;
+        }
+        await worker.StopAsync(CancellationToken.None);
+
+        Assert.Equal(NotificationDeliveryState.Sent, state);
+        Assert.Contains("Sent after the restart", await new HttpClient().GetStringAsync(pushover.Url + "/messages"));
+    }
+
+    [Fact]
     public async Task TheSchedulerStartsOneRunPerIntervalAndNoneWhileDisabled()
     {
         using var store = new TestStore();
