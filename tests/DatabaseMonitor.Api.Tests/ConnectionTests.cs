@@ -81,6 +81,28 @@ public sealed class ConnectionTests
         Assert.True(result.GetProperty("values")[0][0].GetInt64() >= 1);
     }
 
+    [Fact]
+    public async Task APostgreSqlDashboardsOwnExportImportsAsANewDashboardWithItsPanels()
+    {
+        using var store = new TestStore();
+        await using var database = await store.MigratedAsync();
+        var service = new DashboardService(database, store.Protection);
+        await service.InitializeAsync();
+        var dashboard = await database.CustomDashboards.SingleAsync(item => item.Name == "PostgreSQL Essentials");
+        var user = Guid.NewGuid();
+        // Written as the program answers the export route, with enums as their names.
+        var export = JsonSerializer.SerializeToElement(await service.ExportAsync(dashboard.Id, user, CancellationToken.None),
+            new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } });
+
+        var imported = await service.ImportAsync(new DashboardImportRequest(export, null), user, CancellationToken.None);
+
+        Assert.Equal("PostgreSql", export.GetProperty("engine").GetString());
+        Assert.Equal((DatabaseEngine.PostgreSql, dashboard.Name), (imported.Engine, imported.Name));
+        Assert.NotEqual(dashboard.Id, imported.Id);
+        Assert.Equal(await database.DashboardPanels.CountAsync(item => item.DashboardId == dashboard.Id),
+            await database.DashboardPanels.CountAsync(item => item.DashboardId == imported.Id));
+    }
+
     [Theory]
     [InlineData(DatabaseEngine.PostgreSql)]
     [InlineData(DatabaseEngine.MySql)]

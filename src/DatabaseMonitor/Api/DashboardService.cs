@@ -381,5 +381,5 @@ public sealed class DashboardService(AppDbContext database, IDataProtectionProvi
         if (sql.TrimEnd().TrimEnd(';').Contains(';')) throw new ArgumentException("Dashboard panels must contain one statement.");
     }
     private static object? Normalize(object value) => value switch { DateTime item => item.ToString("O"), DateTimeOffset item => item.ToString("O"), byte[] item => Convert.ToHexString(item), _ => value };
-    private static bool TryEngine(string? value, out DatabaseEngine engine) => Enum.TryParse(value?.Replace("postgres", nameof(DatabaseEngine.PostgreSql), StringComparison.OrdinalIgnoreCase), true, out engine);
+    private static bool TryEngine(string? value, out DatabaseEngine engine) => Enum.TryParse(value, true, out engine) || Enum.TryParse(value?.Replace("postgres", nameof(DatabaseEngine.PostgreSql), StringComparison.OrdinalIgnoreCase), true, out engine);
 }
