@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -70,11 +72,11 @@ public sealed class LicensingTests
     {
         using var store = new TestStore();
         // Accepts connections into its backlog and never answers them.
-        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
         var licensing = store.Services(new()
         {
-            ["Licensing:ServiceUrl"] = $"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}",
+            ["Licensing:ServiceUrl"] = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}",
             ["ConnectedServices:AttemptTimeoutSeconds"] = "1",
             ["ConnectedServices:Retries"] = "0"
         }).GetRequiredService<LicenseEntitlementService>();
@@ -82,7 +84,6 @@ public sealed class LicensingTests
         var refused = await Assert.ThrowsAsync<LicenseValidationException>(() => licensing.ActivateOnlineAsync("ABCD-1234", CancellationToken.None));
 
         Assert.StartsWith("The license service could not be reached: ", refused.Message);
-        silent.Stop();
     }
 
     [Fact]

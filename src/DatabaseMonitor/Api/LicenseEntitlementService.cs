@@ -272,7 +272,7 @@ public sealed class ConnectedServiceRetryHandler(IConfiguration configuration, I
             }
             catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
             {
-                throw new HttpRequestException($"The {label.ToLowerInvariant()} service did not answer within {attemptTimeout.TotalSeconds} seconds.", exception);
+                throw new HttpRequestException($"The service did not answer within {attemptTimeout.TotalSeconds} seconds.", exception);
             }
             await Task.Delay(TimeSpan.FromSeconds(attempt + 1), cancellationToken);
         }
