@@ -82,6 +82,25 @@ public sealed class ConnectionTests
     }
 
     [Fact]
+    public async Task WhatATestedPanelWritesIsRolledBack()
+    {
+        using var store = new TestStore();
+        await using var database = await store.MigratedAsync();
+        var server = await Engines.AddAsync(database, store.Protection, DatabaseEngine.PostgreSql);
+        var service = new DashboardService(database, store.Protection);
+        var user = Guid.NewGuid();
+        var dashboard = await service.CreateAsync(new DashboardCreateRequest("Mine", "", DatabaseEngine.PostgreSql), user, CancellationToken.None);
+        DashboardPanelRequest Panel(string sql) => new("Panel", "", "table", sql, "", null, 0, 0, 6, 4, 60, true);
+        var table = "panel_copy_" + Guid.NewGuid().ToString("N");
+
+        await service.TestPanelAsync(server.Id, dashboard.Id, Panel($"SELECT 1 AS n INTO {table}"), user, CancellationToken.None);
+
+        var exists = JsonSerializer.SerializeToElement(await service.TestPanelAsync(server.Id, dashboard.Id,
+            Panel($"SELECT to_regclass('{table}') IS NOT NULL AS present"), user, CancellationToken.None));
+        Assert.False(exists.GetProperty("values")[0][0].GetBoolean());
+    }
+
+    [Fact]
     public async Task APostgreSqlDashboardsOwnExportImportsAsANewDashboardWithItsPanels()
     {
         using var store = new TestStore();

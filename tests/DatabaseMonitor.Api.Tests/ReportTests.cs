@@ -77,6 +77,17 @@ public sealed class ReportTests
         Assert.True(Convert.ToInt64(Assert.Single(rows)[0]) > 1);
     }
 
+    [Theory]
+    [InlineData(DatabaseEngine.MySql, "UPDATE `orders` SET total = 0; SELECT 1;", false)]
+    [InlineData(DatabaseEngine.SqlServer, "UPDATE [dbo].[orders] SET total = 0; SELECT 1;", false)]
+    [InlineData(DatabaseEngine.PostgreSql, "CREATE TEMP TABLE sales (id int); DELETE FROM sales.orders; SELECT * FROM sales;", false)]
+    [InlineData(DatabaseEngine.PostgreSql, "SELECT * INTO orders_copy FROM orders; SELECT 1;", false)]
+    [InlineData(DatabaseEngine.PostgreSql, "SELECT rolname INTO TEMP roles FROM pg_roles; SELECT count(*) FROM roles;", true)]
+    [InlineData(DatabaseEngine.MySql, "SELECT 'it\\'s'; DELETE FROM orders; SELECT 'done';", false)]
+    [InlineData(DatabaseEngine.MySql, "SELECT 1; # the owner's rows\nDELETE FROM orders; SELECT 'done';", false)]
+    public void ASheetMayWriteOnlyTheTemporaryTablesItCreates(DatabaseEngine engine, string sql, bool safe) =>
+        Assert.Equal(safe, CustomReportValidator.Validate(Custom(sql) with { Engine = engine }).IsSafe);
+
     [Fact]
     public async Task AFavoriteShowsInItsOwnersCatalogOnly()
     {

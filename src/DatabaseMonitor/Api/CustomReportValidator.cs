@@ -57,7 +57,7 @@ public static partial class CustomReportValidator
         if (sheet.QueryText.Length > 200_000) { Add("SQL text cannot exceed 200,000 characters."); return; }
         // Masking keeps the length, so match indexes still point into the original text. Keywords
         // inside comments or string literals are ignored.
-        var masked = MaskCommentsAndStrings(sheet.QueryText);
+        var masked = MaskCommentsAndStrings(sheet.QueryText, engine);
         if (UnterminatedBlockComment().IsMatch(masked)) { Add("The SQL contains an unterminated block comment."); return; }
         foreach (Match match in DangerousTokens().Matches(masked)) Add(match.Value.Trim() + " is not allowed in a custom report.");
         foreach (Match match in DangerousSet().Matches(masked)) Add(match.Value.Trim() + " is not allowed in a custom report.");
@@ -71,7 +71,7 @@ public static partial class CustomReportValidator
         AddOperations(operations, InsertTarget(), masked, Operation.Insert, targetGroup: 1);
         AddOperations(operations, UpdateTarget(), masked, Operation.Update, targetGroup: 1);
         AddOperations(operations, DeleteTarget(), masked, Operation.Delete, targetGroup: 1);
-        if (engine == DatabaseEngine.SqlServer) AddOperations(operations, SelectIntoTarget(), masked, Operation.SelectInto, targetGroup: 1);
+        if (engine is DatabaseEngine.SqlServer or DatabaseEngine.PostgreSql) AddOperations(operations, SelectIntoTarget(), masked, Operation.SelectInto, targetGroup: 2, prefixGroup: 1);
         if (engine == DatabaseEngine.SqlServer) AddOperations(operations, DeclareTable(), masked, Operation.DeclareTable, targetGroup: 1);
         // Case-insensitive, so #T and #t name the same table.
         var createdTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -87,7 +87,10 @@ public static partial class CustomReportValidator
                     createdTargets.Add(target);
                     break;
                 case Operation.SelectInto:
-                    if (!IsTemporaryName(engine, target)) Add("SELECT INTO may target only a temporary table; '" + target + "' is not allowed."); else createdTargets.Add(target);
+                    // A table created earlier is the INSERT target of a WITH query. PostgreSQL makes
+                    // a new table temporary only with INTO TEMP.
+                    if (createdTargets.Contains(target)) break;
+                    if (!IsTemporaryName(engine, target) || engine == DatabaseEngine.PostgreSql && !operation.Prefix.Contains("TEMP", StringComparison.OrdinalIgnoreCase)) Add("SELECT INTO may target only a temporary table; '" + target + "' is not allowed."); else createdTargets.Add(target);
                     break;
                 case Operation.Insert or Operation.Update or Operation.Delete:
                     if (!createdTargets.Contains(target)) Add(operation.Kind.ToString().ToUpperInvariant() + " may target only a temporary object created earlier in this sheet; '" + target + "' is not allowed.");
@@ -166,14 +169,16 @@ public static partial class CustomReportValidator
 
     /// <summary>
     /// Replaces comments and quoted strings, delimiters included, with spaces. Newlines that end
-    /// line comments are kept.
+    /// line comments are kept, and so is the opener of a block comment that is never closed.
     /// </summary>
-    private static string MaskCommentsAndStrings(string value)
+    private static string MaskCommentsAndStrings(string value, DatabaseEngine engine)
     {
         var characters = value.ToCharArray();
         char quote = '\0';
         var lineComment = false;
         var blockComment = false;
+        var blockStart = 0;
+        var backslashEscapes = false;
         for (var i = 0; i < characters.Length; i++)
         {
             if (lineComment)
@@ -190,16 +195,24 @@ public static partial class CustomReportValidator
             if (quote != '\0')
             {
                 // A doubled quote is an escaped quote and keeps the string open. For example,
-                // 'it''s' is one literal.
-                if (characters[i] == quote && i + 1 < characters.Length && characters[i + 1] == quote) { characters[i++] = ' '; characters[i] = ' '; }
+                // 'it''s' is one literal. A backslash escapes the next character in MySQL strings
+                // and PostgreSQL E'' strings, so 'it\'s' is one literal there.
+                if (backslashEscapes && characters[i] == '\\' && i + 1 < characters.Length) { characters[i++] = ' '; characters[i] = ' '; }
+                else if (characters[i] == quote && i + 1 < characters.Length && characters[i + 1] == quote) { characters[i++] = ' '; characters[i] = ' '; }
                 else if (characters[i] == quote) { characters[i] = ' '; quote = '\0'; }
                 else characters[i] = ' ';
                 continue;
             }
             if (i + 1 < characters.Length && characters[i] == '-' && characters[i + 1] == '-') { characters[i++] = ' '; characters[i] = ' '; lineComment = true; continue; }
-            if (i + 1 < characters.Length && characters[i] == '/' && characters[i + 1] == '*') { characters[i++] = ' '; characters[i] = ' '; blockComment = true; continue; }
-            if (characters[i] is '\'' or '"') { quote = characters[i]; characters[i] = ' '; }
+            if (engine == DatabaseEngine.MySql && characters[i] == '#') { characters[i] = ' '; lineComment = true; continue; }
+            if (i + 1 < characters.Length && characters[i] == '/' && characters[i + 1] == '*') { blockStart = i; characters[i++] = ' '; characters[i] = ' '; blockComment = true; continue; }
+            if (characters[i] is '\'' or '"')
+            {
+                backslashEscapes = engine == DatabaseEngine.MySql || engine == DatabaseEngine.PostgreSql && characters[i] == '\'' && i > 0 && characters[i - 1] is 'E' or 'e';
+                quote = characters[i]; characters[i] = ' ';
+            }
         }
+        if (blockComment) { characters[blockStart] = '/'; characters[blockStart + 1] = '*'; }
         return new string(characters);
     }
 
@@ -212,26 +225,34 @@ public static partial class CustomReportValidator
     [GeneratedRegex(@"(?is)\bSET\s+(IDENTITY_INSERT|ROLE|SESSION\s+AUTHORIZATION|GLOBAL|PERSIST|SQL_LOG_BIN)\b")]
     private static partial Regex DangerousSet();
 
+    /// <summary>
+    /// The table a statement writes: bare or in bracket or backtick quotes, with any schema or
+    /// database parts. A list of tables is captured whole, so it never names one temporary table.
+    /// </summary>
+    private const string NamePart = @"(?:\[[^\]]*\]|`[^`]*`|[#@A-Za-z_][#@$A-Za-z0-9_]*)";
+    private const string TableName = NamePart + @"(?:\s*\.\s*" + NamePart + ")*";
+    private const string TargetTables = "(" + TableName + @"(?:\s*,\s*" + TableName + ")*)";
+
     [GeneratedRegex(@"(?is)\bCREATE\s+((?:(?:GLOBAL|LOCAL|PRIVATE)\s+)?TEMP(?:ORARY)?\s+)?TABLE\s+([#@A-Za-z_][#@$A-Za-z0-9_]*)")]
     private static partial Regex CreateTable();
 
-    [GeneratedRegex(@"(?is)\bDROP\s+TABLE\s+(?:IF\s+EXISTS\s+)?([#@A-Za-z_][#@$A-Za-z0-9_]*)")]
+    [GeneratedRegex(@"(?is)\bDROP\s+TABLE\s+(?:IF\s+EXISTS\s+)?" + TargetTables)]
     private static partial Regex DropTable();
 
-    [GeneratedRegex(@"(?is)\bINSERT\s+(?:INTO\s+)?([#@A-Za-z_][#@$A-Za-z0-9_]*)")]
+    [GeneratedRegex(@"(?is)\bINSERT\s+(?:INTO\s+)?" + TargetTables)]
     private static partial Regex InsertTarget();
 
-    [GeneratedRegex(@"(?is)\bUPDATE\s+([#@A-Za-z_][#@$A-Za-z0-9_]*)")]
+    [GeneratedRegex(@"(?is)\bUPDATE\s+" + TargetTables)]
     private static partial Regex UpdateTarget();
 
-    [GeneratedRegex(@"(?is)\bDELETE\s+(?:FROM\s+)?([#@A-Za-z_][#@$A-Za-z0-9_]*)")]
+    [GeneratedRegex(@"(?is)\bDELETE\s+(?:FROM\s+)?" + TargetTables)]
     private static partial Regex DeleteTarget();
 
     /// <summary>
     /// The lazy match stops at the first INTO and cannot cross a semicolon, so it stays within one
-    /// statement.
+    /// statement. The first group is PostgreSQL's TEMP or TEMPORARY.
     /// </summary>
-    [GeneratedRegex(@"(?is)\bSELECT\b[^;]*?\bINTO\s+([#@A-Za-z_][#@$A-Za-z0-9_]*)")]
+    [GeneratedRegex(@"(?is)\bSELECT\b[^;]*?\bINTO\s+((?:(?:GLOBAL|LOCAL)\s+)?TEMP(?:ORARY)?\s+)?(?:TABLE\s+)?" + TargetTables)]
     private static partial Regex SelectIntoTarget();
 
     [GeneratedRegex(@"(?is)\bDECLARE\s+(@[A-Za-z_][A-Za-z0-9_]*)\s+TABLE\b")]

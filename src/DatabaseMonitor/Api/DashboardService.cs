@@ -196,7 +196,10 @@ public sealed class DashboardService(AppDbContext database, IDataProtectionProvi
             await using var connection = ConnectionProbeService.CreateConnection(server, username, secret);
             await connection.OpenAsync(token);
             if (databaseContext.Length > 0 && server.Engine != DatabaseEngine.Oracle) connection.ChangeDatabase(databaseContext);
+            // The panel runs in a transaction that is never committed, so what it writes is rolled back.
+            await using var transaction = await connection.BeginTransactionAsync(token);
             await using var command = connection.CreateCommand();
+            command.Transaction = transaction;
             command.CommandText = queryText;
             command.CommandTimeout = 30;
             await using var reader = await command.ExecuteReaderAsync(token);
@@ -225,8 +228,8 @@ public sealed class DashboardService(AppDbContext database, IDataProtectionProvi
         if (format is not ("database-estate-dashboard" or "monitoring-managing-dashboard")) throw new ArgumentException("Unsupported dashboard definition format.");
         if (!TryEngine(root.TryGetProperty("engine", out var engineElement) ? engineElement.GetString() : root.TryGetProperty("engineType", out engineElement) ? engineElement.GetString() : null, out var engine)) throw new ArgumentException("The imported dashboard has an unsupported RDBMS.");
         var name = request.Name?.Trim(); if (string.IsNullOrEmpty(name)) name = root.TryGetProperty("name", out var nameElement) ? nameElement.GetString() : root.TryGetProperty("dashboardName", out nameElement) ? nameElement.GetString() : "Imported Dashboard";
-        var dashboard = await CreateAsync(new DashboardCreateRequest(name!, root.TryGetProperty("description", out var description) ? description.GetString() ?? "" : "", engine), userId, token);
         if (!root.TryGetProperty("panels", out var panels) || panels.ValueKind != JsonValueKind.Array || panels.GetArrayLength() > 200) throw new ArgumentException("The definition must contain no more than 200 panels.");
+        var dashboard = await CreateAsync(new DashboardCreateRequest(name!, root.TryGetProperty("description", out var description) ? description.GetString() ?? "" : "", engine), userId, token);
         var index = 0;
         foreach (var panel in panels.EnumerateArray())
         {
@@ -234,7 +237,7 @@ public sealed class DashboardService(AppDbContext database, IDataProtectionProvi
             string? query = panel.TryGetProperty("query", out value) ? value.GetString() : panel.TryGetProperty("sql", out value) ? value.GetString() : "";
             string? visual = panel.TryGetProperty("visualization", out value) ? value.GetString() : panel.TryGetProperty("viz", out value) ? value.GetString() : "table";
             var width = Int(layout, "width", 6); if (format == "monitoring-managing-dashboard") width = Math.Max(1, (int)Math.Round((double)width / 2));
-            await SavePanelAsync(dashboard.Id, null, new DashboardPanelRequest(panel.GetProperty("title").GetString() ?? $"Panel {++index}", "", visual ?? "table", query ?? "", "", null, Int(layout, "x", Math.Max(0, Int(layout, "column", 1) - 1)), Int(layout, "y", Math.Max(0, Int(layout, "row", 1) - 1)), width, Int(layout, "height", 4), 60, true), userId, token);
+            await SavePanelAsync(dashboard.Id, null, new DashboardPanelRequest((panel.TryGetProperty("title", out value) ? value.GetString() : null) ?? $"Panel {++index}", "", visual ?? "table", query ?? "", "", null, Int(layout, "x", Math.Max(0, Int(layout, "column", 1) - 1)), Int(layout, "y", Math.Max(0, Int(layout, "row", 1) - 1)), width, Int(layout, "height", 4), 60, true), userId, token);
         }
         return dashboard;
     }
