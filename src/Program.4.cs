@@ -101,10 +101,13 @@ public partial class Program {
             var username = request.Username?.Trim();
             var password = request.Password;
             // Stored credentials are used only when the password is empty and a ServerId is
-            // supplied. They then replace both the username and the password. If no credential row
-            // exists, the request's own values go to the probe unchanged.
+            // supplied whose saved engine, host and port the request names. They then replace both
+            // the username and the password. If no such credential row exists, the request's own
+            // values go to the probe unchanged.
             if (authenticationMode == "username-password" && string.IsNullOrEmpty(password) && request.ServerId is { } serverId) {
-                var credential = await db.ServerCredentials.AsNoTracking().SingleOrDefaultAsync(item => item.ServerTargetId == serverId, cancellationToken);
+                var host = request.Host.Trim();
+                var credential = await db.ServerCredentials.AsNoTracking().SingleOrDefaultAsync(item => item.ServerTargetId == serverId
+                    && db.Servers.Any(server => server.Id == serverId && server.Engine == request.Engine && server.Host == host && server.Port == request.Port), cancellationToken);
                 if (credential is not null) {
                     try {
                         // Unprotect succeeds only with the same purpose string and key ring that

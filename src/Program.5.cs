@@ -21,6 +21,7 @@ DatabaseMonitoringSnapshot.EnsureLocalSqlServerPasswordAssistant(new LicenseEnti
 
 builder.Services.AddDbContext<AppDbContext>(options => options.UseDbStore(builder.Configuration));
 builder.Services.AddProblemDetails();
+builder.Services.AddScoped<DatabaseMonitoringSnapshot>();
 builder.Services.AddSingleton<DatabaseInspector>();
 builder.Services.AddSingleton<TestConnectionService>();
 builder.Services.AddSingleton<CmsImportService>();
@@ -197,7 +198,7 @@ security.MapGet("/setup-state", async (AppDbContext db, CancellationToken cancel
     var existingAdmin = await db.Users.SingleOrDefaultAsync(user => user.SetupPending, cancellationToken);
     return Results.Ok(new
     {
-        setupRequired = existingAdmin is null
+        setupRequired = existingAdmin is not null
     });
 });
 security.MapPost("/setup-admin", async (SetupAdminRequest request, AppDbContext db, CancellationToken cancellationToken) =>
@@ -213,6 +214,9 @@ security.MapPost("/setup-admin", async (SetupAdminRequest request, AppDbContext 
     var normalized = request.Username.Trim().ToLowerInvariant();
     if (await db.Users.AnyAsync(user => user.NormalizedUsername == normalized, cancellationToken))
         return Results.Problem("The created administrator could not be verified. Stop before importing SQL Server CMS.", statusCode: StatusCodes.Status500InternalServerError);
+    setupAdmin.NormalizedUsername = normalized;
+    setupAdmin.SetupPending = false;
+    await db.SaveChangesAsync(cancellationToken);
     return Results.Ok(new { setupRequired = false, username = normalized, role = setupAdmin.Role });
 });
 security.MapGet("/me", (ClaimsPrincipal principal) => principal.Identity?.IsAuthenticated == true && principal.Identity.AuthenticationType == AuthConstants.CookieName && principal.FindFirstValue("SecurityVersion") is string
@@ -276,7 +280,9 @@ controlPlane.MapGet("/entities/sessions", async (string? serverId, string? sessi
 
     var snapshot = await new DatabaseMonitoringSnapshot(db).BuildAsync(cancellationToken);
     var detail = FilterSnapshot(snapshot, serverId);
-    return Results.Ok(detail.Sessions);
+    return Results.Ok(sessionId is { Length: > 0 }
+        ? detail.Sessions.Where(s => string.Equals(s.Id, sessionId, StringComparison.OrdinalIgnoreCase)).ToArray()
+        : detail.Sessions);
 });
 
 controlPlane.MapGet("/entities/jobs", async (string? serverId, string? jobName, AppDbContext db, CancellationToken cancellationToken) =>
@@ -493,6 +499,9 @@ foreach (var value in configuredUrls)
 if (!builder.Environment.IsDevelopment() && builder.Configuration.GetValue("DatabaseMonitor:AllowExternalBind", false)
     && !externalBindConfigured)
     throw new InvalidOperationException("DatabaseMonitor:AllowExternalBind=true requires at least one non-loopback URL in the urls configuration. Terminate TLS at the reverse proxy and keep the Kestrel listener private.");
+if (!builder.Environment.IsDevelopment() && !builder.Configuration.GetValue("DatabaseMonitor:AllowExternalBind", false)
+    && externalBindConfigured)
+    throw new InvalidOperationException("A non-loopback URL in the urls configuration requires DatabaseMonitor:AllowExternalBind=true.");
 
 ApiRequestValidation.Install(app);
 

@@ -29,7 +29,23 @@ builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationSc
         var absoluteHours = int.TryParse(builder.Configuration["Auth:AbsoluteLifetimeHours"], out var configuredAbsolute) ? configuredAbsolute : 8;
         options.ExpireTimeSpan = TimeSpan.FromMinutes(Math.Clamp(idleMinutes, 5, 120));
         options.SlidingExpiration = true;
-        options.Cookie.MaxAge = TimeSpan.FromHours(Math.Clamp(absoluteHours, 1, 24));
+        var absoluteLifetime = TimeSpan.FromHours(Math.Clamp(absoluteHours, 1, 24));
+        options.Cookie.MaxAge = absoluteLifetime;
+        // Sliding renewal issues the cookie again with a fresh max-age, so the absolute end of the
+        // session is stamped into the ticket at sign-in and checked on every request.
+        options.Events.OnSigningIn = context =>
+        {
+            context.Properties.Items["absolute-expires"] = DateTimeOffset.UtcNow.Add(absoluteLifetime).ToString("O");
+            return Task.CompletedTask;
+        };
+        options.Events.OnValidatePrincipal = async context =>
+        {
+            if (context.Properties.Items.TryGetValue("absolute-expires", out var value) && DateTimeOffset.TryParse(value, out var expires) && expires <= DateTimeOffset.UtcNow)
+            {
+                context.RejectPrincipal();
+                await context.HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
+            }
+        };
         options.ReturnUrlParameter = "returnUrl";
         options.LoginPath = "/login";
         options.LogoutPath = "/api/auth/logout";
@@ -121,10 +137,17 @@ app.MapPost("/api/auth/login/local", async (LocalLoginRequest request, AppDbCont
         return Results.Unauthorized();
     }
     var user = await db.Users.SingleOrDefaultAsync(item => item.UserName == username && item.IsEnabled);
+    // An unknown account counts against the address and gets the same answer as a wrong password.
     if (user is null)
     {
+        db.LocalLoginAttempts.Add(new LocalLoginAttempt
+        {
+            Username = username,
+            Address = address,
+        });
+        await db.SaveChangesAsync();
         await audit.WriteAsync("Authentication", "Login Failure", "Unknown account", "Local sign-in failed.", "Failed", username, "system", $"Address hash: {AuditService.RequestingAddressHash(address)}");
-        return Results.Unauthorized();
+        return Results.BadRequest(new { error = message });
     }
 
     var now = DateTimeOffset.UtcNow;
@@ -156,7 +179,7 @@ app.MapPost("/api/auth/login/local", async (LocalLoginRequest request, AppDbCont
         return Results.BadRequest(new { error = message });
     }
 
-    var completedAttempts = await db.LocalLoginAttempts.Where(item => item.Username == username || item.Address == address).ToListAsync();
+    var completedAttempts = await db.LocalLoginAttempts.Where(item => item.Username == username).ToListAsync();
     db.LocalLoginAttempts.RemoveRange(completedAttempts);
     user.SessionGeneration = Guid.NewGuid();
     user.LastLoginAt = now;

@@ -230,8 +230,10 @@ void MapApi(IEndpointRouteBuilder endpoints)
     endpoints.MapGet("/auth/me", EndpointHandlers.AuthMe)
         .RequireAuthorization();
 
-endpoints.MapGet("/servers", async (AppDbContext db, CancellationToken cancellationToken) =>
+endpoints.MapGet("/servers", async (AppDbContext db, ClaimsPrincipal principal, CancellationToken cancellationToken) =>
     {
+        // Connection strings carry database credentials, so only administrators receive them.
+        var isAdmin = principal.IsInRole("Admin");
         var servers = await db.Servers
             .AsNoTracking()
             .OrderBy(item => item.DisplayOrder)
@@ -244,7 +246,7 @@ endpoints.MapGet("/servers", async (AppDbContext db, CancellationToken cancellat
                 item.IsEnabled,
                 item.DisplayOrder,
                 item.Environment,
-                item.ConnectionString,
+                ConnectionString = isAdmin ? item.ConnectionString : null,
                 item.CreatedAt,
                 item.UpdatedAt
             })
@@ -397,7 +399,7 @@ endpoints.MapPost("/servers/preview-connection-string", async (
             return Results.BadRequest(new { error = exception.Message });
         }
     })
-        .RequireAuthorization();
+        .RequireAuthorization("AdminOnly");
 }
 
 record LoginRequest(string? Email, string? Password);

@@ -48,6 +48,18 @@ public sealed class EstateHttpTests
         var status = await client.GetStringAsync($"/api/servers/{id}/connection-credential");
         Assert.Contains("\"hasCredential\":true", status);
         Assert.DoesNotContain("s3cret-value", status);
+        await Json(await client.PutAsJsonAsync($"/api/servers/{id}/connection-credential",
+            new { username = Engines.Username(DatabaseEngine.PostgreSql), password = Engines.Password(DatabaseEngine.PostgreSql) }));
+        // A test without a password borrows the stored credential only for the host it was saved with.
+        var statuses = new List<string?>();
+        foreach (var address in new[] { Engines.Setting("TEST_POSTGRES_HOST"), "localhost" })
+            statuses.Add((await Json(await client.PostAsJsonAsync("/api/servers/test-connection", new
+            {
+                serverId = id, name = "renamed", engine = "PostgreSql", host = address, port = int.Parse(Engines.Setting("TEST_POSTGRES_PORT")),
+                databaseName = "monitor_test", environment = "test", authenticationMode = "username-password", password = ""
+            }))).GetProperty("status").GetString());
+        Assert.Equal("Healthy", statuses[0]);
+        Assert.NotEqual("Healthy", statuses[1]);
         await Json(await client.DeleteAsync($"/api/servers/{id}/connection-credential"));
         Assert.Contains("\"hasCredential\":false", await client.GetStringAsync($"/api/servers/{id}/connection-credential"));
 
