@@ -255,7 +255,7 @@ public sealed class EstatePatchingService(
     /// </summary>
     private static string? FindPowerShell()
     {
-        foreach (var name in new[] { "pwsh", "powershell", "powershell.exe" })
+        foreach (var name in new[] { "pwsh", "pwsh.exe", "powershell", "powershell.exe" })
             foreach (var directory in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
             {
                 var candidate = Path.Combine(directory, name);

@@ -14,7 +14,8 @@ public sealed class RefreshWorker(
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        await RecoverInterruptedRunsAsync(stoppingToken);
+        try { await RecoverInterruptedRunsAsync(stoppingToken); }
+        catch (Exception exception) when (!stoppingToken.IsCancellationRequested) { logger.LogError(exception, "Interrupted refresh runs could not be recovered."); }
         await foreach (var item in queue.ReadAllAsync(stoppingToken))
         {
             while (maintenance.IsActive) await Task.Delay(250, stoppingToken);
@@ -82,7 +83,9 @@ public sealed class RefreshWorker(
             scheduled.State = RefreshState.Running;
             scheduled.StartedAt = run.StartedAt;
         }
-        run.Total = run.ServerTargetId is null ? await database.Servers.CountAsync(value => value.Enabled, cancellationToken) : await database.Servers.CountAsync(value => value.Id == run.ServerTargetId, cancellationToken);
+        // Counts what RefreshExecutor refreshes: the free edition skips a disabled server and keeps two.
+        run.Total = run.ServerTargetId is null ? await database.Servers.CountAsync(value => value.Enabled, cancellationToken) : await database.Servers.CountAsync(value => value.Id == run.ServerTargetId && (value.Enabled || !licensing.IsFreeEdition), cancellationToken);
+        if (licensing.IsFreeEdition) run.Total = Math.Min(run.Total, 2);
         await database.SaveChangesAsync(cancellationToken);
         await hub.Clients.All.SendAsync("refresh.started", Snapshot(run), cancellationToken);
         await executor.RunAsync(run.ServerTargetId, async result =>

@@ -47,9 +47,10 @@ public sealed class RefreshExecutor
         var settings = await _database.MonitoringSettings.AsNoTracking().SingleOrDefaultAsync(cancellationToken);
         // Falls back to 8 parallel probes when no settings row exists.
         var concurrency = new SemaphoreSlim(settings?.MaxConcurrency ?? 8);
+        var pending = new List<Task<(ServerTarget, ConnectionProbeResult, IReadOnlyList<EngineCheckResult>)>>();
         try
         {
-        var pending = work.Select(async item =>
+        pending.AddRange(work.Select(async item =>
         {
             // A missing or undecryptable credential is reported as Critical without probing or
             // taking a slot.
@@ -63,7 +64,7 @@ public sealed class RefreshExecutor
                 return (item.Target, result, (IReadOnlyList<EngineCheckResult>)engine);
             }
             finally { concurrency.Release(); }
-        }).ToList();
+        }));
         var results = new List<ServerRefreshResult>(pending.Count);
         while (pending.Count > 0)
         {
@@ -94,7 +95,13 @@ public sealed class RefreshExecutor
         }
         return results;
         }
-        finally { concurrency.Dispose(); }
+        finally
+        {
+            // Probes still running when an error ends the loop release the semaphore, so it is
+            // disposed after they end.
+            try { await Task.WhenAll(pending); } catch { }
+            concurrency.Dispose();
+        }
     }
 
     /// <summary>
