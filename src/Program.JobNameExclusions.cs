@@ -22,7 +22,7 @@ public partial class Program
 
     private sealed partial class EndpointHandlers
     {
-        internal async Task<IResult> ResolveEnvironmentTarget(
+        internal async Task<IResult> ListJobNameExclusions(
             IDbContextFactory<AppDbContext> factory,
             DatabaseEngine? engine,
             CancellationToken token,

@@ -127,7 +127,7 @@ public partial class Program
             return Results.NoContent();
         }
 
-        internal async Task<IResult> ExecuteReport2(
+        internal async Task<IResult> ExecuteReport(
             ReportExecuteRequest request,
             ClaimsPrincipal principal,
             UserManager<ApplicationUser> users,
@@ -158,31 +158,31 @@ public partial class Program
                 name);
         }
 
-        internal IResult ValidateCustomReport2(CustomReportSaveRequest request, ReportService reports) =>
+        internal IResult ValidateCustomReport(CustomReportSaveRequest request, ReportService reports) =>
             Results.Ok(reports.Validate(request));
 
-        internal async Task<IResult> GetCustomReport2(
+        internal async Task<IResult> GetCustomReport(
             Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await reports.GetCustomAsync(user.Id, id, token));
         }
 
-        internal async Task<IResult> CreateCustomReport2(
+        internal async Task<IResult> CreateCustomReport(
             CustomReportSaveRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await reports.SaveCustomAsync(user.Id, request, null, token));
         }
 
-        internal async Task<IResult> UpdateCustomReport2(
+        internal async Task<IResult> UpdateCustomReport(
             Guid id, CustomReportSaveRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await reports.SaveCustomAsync(user.Id, request, id, token));
         }
 
-        internal async Task<IResult> DeleteCustomReport2(
+        internal async Task<IResult> DeleteCustomReport(
             Guid id, ClaimsPrincipal principal, UserManager<ApplicationUser> users, ReportService reports, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
@@ -199,19 +199,19 @@ public partial class Program
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.CatalogAsync(user.Id, serverId, token));
         }
 
-        internal async Task<IResult> GetDashboard2(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> GetDashboard(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.GetAsync(dashboardId, user.Id, token));
         }
 
-        internal async Task<IResult> CreateDashboard2(DashboardCreateRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> CreateDashboard(DashboardCreateRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.CreateAsync(request, user.Id, token));
         }
 
-        internal async Task<IResult> ImportDashboard2(DashboardImportRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> ImportDashboard(DashboardImportRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.ImportAsync(request, user.Id, token));
@@ -223,7 +223,7 @@ public partial class Program
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.PublishAsync(dashboardId, user.Id, token));
         }
 
-        internal async Task<IResult> CloneDashboard2(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> CloneDashboard(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.CloneAsync(dashboardId, user.Id, token));
@@ -232,19 +232,19 @@ public partial class Program
         internal async Task<IResult> RestoreDashboardDefaults(Guid dashboardId, DashboardService dashboards, CancellationToken token) =>
             Results.Ok(await dashboards.RestoreDefaultsAsync(dashboardId, token));
 
-        internal async Task<IResult> CreateDashboardPanel2(Guid dashboardId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> CreateDashboardPanel(Guid dashboardId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.SavePanelAsync(dashboardId, null, request, user.Id, token));
         }
 
-        internal async Task<IResult> UpdateDashboardPanel2(Guid dashboardId, Guid panelId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> UpdateDashboardPanel(Guid dashboardId, Guid panelId, DashboardPanelRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.SavePanelAsync(dashboardId, panelId, request, user.Id, token));
         }
 
-        internal async Task<IResult> DeleteDashboardPanel2(Guid dashboardId, Guid panelId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> DeleteDashboardPanel(Guid dashboardId, Guid panelId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             if (user is null) return Results.Unauthorized();
@@ -272,7 +272,7 @@ public partial class Program
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.ExecutePanelAsync(serverId, dashboardId, panelId, user.Id, token));
         }
 
-        internal async Task<IResult> ExportDashboard2(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
+        internal async Task<IResult> ExportDashboard(Guid dashboardId, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DashboardService dashboards, CancellationToken token)
         {
             var user = await users.GetUserAsync(principal);
             return user is null ? Results.Unauthorized() : Results.Ok(await dashboards.ExportAsync(dashboardId, user.Id, token));
@@ -346,7 +346,7 @@ public partial class Program
             return Results.Ok(await credentials.ScanAsync(cancellationToken));
         }
 
-        internal async Task<IResult> ApplyCredentialBulkAction2(CredentialBulkActionRequest request, CredentialManagerService credentials, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        internal async Task<IResult> ApplyCredentialBulkAction(CredentialBulkActionRequest request, CredentialManagerService credentials, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
         {
             if (!licensing.Has("credentials.manage"))
             {
@@ -400,7 +400,7 @@ public partial class Program
             return Results.Ok(await patching.AssessAsync(cancellationToken));
         }
 
-        internal async Task<IResult> RunPatchPreflight2(PatchPreflightRequest request, EstatePatchingService patching, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
+        internal async Task<IResult> RunPatchPreflight(PatchPreflightRequest request, EstatePatchingService patching, LicenseEntitlementService licensing, ClaimsPrincipal principal, CancellationToken cancellationToken)
         {
             if (!licensing.Has("patching.manage"))
             {

@@ -17,7 +17,7 @@ public partial class Program
         internal void ConfigureJsonEnums(Microsoft.AspNetCore.Http.Json.JsonOptions options) =>
             options.SerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter());
 
-        internal void ConfigureForwardedHeaders2(ForwardedHeadersOptions options)
+        internal void ConfigureForwardedHeaders(ForwardedHeadersOptions options)
         {
             // Only the controlled local reverse proxy may establish the remote identity contract.
             options.ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto;
@@ -29,8 +29,6 @@ public partial class Program
         // InfiniteTimeSpan removes HttpClient's 100-second default. These calls end only through their
         // cancellation token or the handler.
         internal void DisableHttpClientTimeout(HttpClient client) => client.Timeout = Timeout.InfiniteTimeSpan;
-
-        internal void DisableHubClientTimeout(HttpClient client) => client.Timeout = Timeout.InfiniteTimeSpan;
 
         // Each notification delivery request is capped at 30 seconds.
         internal void ConfigureHttpClientTimeout(HttpClient client) => client.Timeout = TimeSpan.FromSeconds(30);
@@ -205,7 +203,7 @@ public partial class Program
 
         internal IResult GetLicenseSnapshot(LicenseEntitlementService licensing) => Results.Ok(licensing.Snapshot());
 
-        internal IResult ImportLicense2(LicenseImportRequest request, LicenseEntitlementService licensing)
+        internal IResult ImportLicense(LicenseImportRequest request, LicenseEntitlementService licensing)
         {
             if (string.IsNullOrWhiteSpace(request.LicenseFile))
                 return Results.BadRequest(new { error = "Choose a license file to import." });
@@ -233,21 +231,21 @@ public partial class Program
             catch (LicenseValidationException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal IResult DeactivateLicense2(LicenseEntitlementService licensing)
+        internal IResult DeactivateLicense(LicenseEntitlementService licensing)
         {
             try { return Results.Ok(licensing.Deactivate()); }
             catch (LicenseValidationException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal IResult GetUpdateStatus2(UpdateService updates) => Results.Ok(updates.Status());
+        internal IResult GetUpdateStatus(UpdateService updates) => Results.Ok(updates.Status());
 
-        internal IResult ConfigureUpdates2(UpdateConfiguration request, UpdateService updates)
+        internal IResult ConfigureUpdates(UpdateConfiguration request, UpdateService updates)
         {
             try { return Results.Ok(updates.Configure(request)); }
             catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> CheckForUpdates2(UpdateService updates, CancellationToken token)
+        internal async Task<IResult> CheckForUpdates(UpdateService updates, CancellationToken token)
         {
             try { return Results.Ok(await updates.CheckOnlineAsync(token)); }
             catch (UpdateValidationException exception) { return Results.BadRequest(new { error = exception.Message }); }
@@ -277,29 +275,29 @@ public partial class Program
             catch (UpdateValidationException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> ListNotificationChannels2(NotificationChannelService service, CancellationToken token) =>
+        internal async Task<IResult> ListNotificationChannels(NotificationChannelService service, CancellationToken token) =>
             Results.Ok(await service.ListAsync(token));
 
-        internal async Task<IResult> GetNotificationChannel2(Guid id, NotificationChannelService service, CancellationToken token)
+        internal async Task<IResult> GetNotificationChannel(Guid id, NotificationChannelService service, CancellationToken token)
         {
             var channel = await service.GetAsync(id, token);
             return channel is null ? Results.NotFound() : Results.Ok(channel);
         }
 
-        internal async Task<IResult> CreateNotificationChannel2(NotificationChannelSaveRequest request, NotificationChannelService service, CancellationToken token)
+        internal async Task<IResult> CreateNotificationChannel(NotificationChannelSaveRequest request, NotificationChannelService service, CancellationToken token)
         {
             try { return Results.Ok(await service.SaveAsync(null, request, token)); }
             catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> UpdateNotificationChannel2(Guid id, NotificationChannelSaveRequest request, NotificationChannelService service, CancellationToken token)
+        internal async Task<IResult> UpdateNotificationChannel(Guid id, NotificationChannelSaveRequest request, NotificationChannelService service, CancellationToken token)
         {
             try { return Results.Ok(await service.SaveAsync(id, request, token)); }
             catch (KeyNotFoundException) { return Results.NotFound(); }
             catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> DeleteNotificationChannel2(Guid id, NotificationChannelService service, CancellationToken token)
+        internal async Task<IResult> DeleteNotificationChannel(Guid id, NotificationChannelService service, CancellationToken token)
         {
             try { await service.DeleteAsync(id, token); return Results.NoContent(); }
             catch (KeyNotFoundException) { return Results.NotFound(); }
@@ -325,7 +323,7 @@ public partial class Program
             catch (InvalidOperationException exception) { return Results.Conflict(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> GetMonitoringSettings2(MonitoringConfigurationService service, CancellationToken token) =>
+        internal async Task<IResult> GetMonitoringSettings(MonitoringConfigurationService service, CancellationToken token) =>
             Results.Ok(await service.SettingsAsync(token));
 
         internal async Task<IResult> SaveMonitoringSettings(MonitoringSettingsRequest request, MonitoringConfigurationService service, CancellationToken token)
@@ -337,20 +335,20 @@ public partial class Program
         internal async Task<IResult> ListAlertRules(MonitoringConfigurationService service, CancellationToken token) =>
             Results.Ok(await service.RulesAsync(token));
 
-        internal async Task<IResult> CreateAlertRule2(AlertRuleSaveRequest request, MonitoringConfigurationService service, CancellationToken token)
+        internal async Task<IResult> CreateAlertRule(AlertRuleSaveRequest request, MonitoringConfigurationService service, CancellationToken token)
         {
             try { return Results.Ok(await service.SaveRuleAsync(null, request, token)); }
             catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> UpdateAlertRule2(Guid id, AlertRuleSaveRequest request, MonitoringConfigurationService service, CancellationToken token)
+        internal async Task<IResult> UpdateAlertRule(Guid id, AlertRuleSaveRequest request, MonitoringConfigurationService service, CancellationToken token)
         {
             try { return Results.Ok(await service.SaveRuleAsync(id, request, token)); }
             catch (KeyNotFoundException) { return Results.NotFound(); }
             catch (ArgumentException exception) { return Results.BadRequest(new { error = exception.Message }); }
         }
 
-        internal async Task<IResult> DeleteAlertRule2(Guid id, MonitoringConfigurationService service, CancellationToken token)
+        internal async Task<IResult> DeleteAlertRule(Guid id, MonitoringConfigurationService service, CancellationToken token)
         {
             try { await service.DeleteRuleAsync(id, token); return Results.NoContent(); }
             catch (KeyNotFoundException) { return Results.NotFound(); }
@@ -360,7 +358,7 @@ public partial class Program
         internal async Task<IResult> ListAlertIncidents(int? take, MonitoringConfigurationService service, CancellationToken token) =>
             Results.Ok(await service.IncidentsAsync(take ?? 100, token));
 
-        internal async Task<IResult> UpdateJobNameExclusion2(Guid id, JobNameExclusionRequest request,
+        internal async Task<IResult> UpdateJobNameExclusion(Guid id, JobNameExclusionRequest request,
             ClaimsPrincipal principal, IDbContextFactory<AppDbContext> factory, CancellationToken token)
         {
             // Role checks are case-sensitive, so "Admin" and "admin" are both listed.

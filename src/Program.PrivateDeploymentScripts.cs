@@ -85,7 +85,7 @@ public partial class Program
         }
 
 
-        internal async Task<IResult> ExecuteDeployment2(DeploymentExecuteRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DeploymentService deployments, LicenseEntitlementService licensing, CancellationToken cancellationToken)
+        internal async Task<IResult> ExecuteDeployment(DeploymentExecuteRequest request, ClaimsPrincipal principal, UserManager<ApplicationUser> users, DeploymentService deployments, LicenseEntitlementService licensing, CancellationToken cancellationToken)
         {
             // A private script or script group needs scripts.manage; a package needs deployment.execute.
             var requiredEntitlement = request.PackageKey.StartsWith("private", StringComparison.Ordinal) ? "scripts.manage" : "deployment.execute";

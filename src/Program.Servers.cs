@@ -409,7 +409,7 @@ public partial class Program {
             return Results.NoContent();
         }
 
-        internal async Task<IResult> GetCredentialStatus2(Guid id, AppDbContext db, IDataProtectionProvider protection) {
+        internal async Task<IResult> GetCredentialStatus(Guid id, AppDbContext db, IDataProtectionProvider protection) {
             if (!await db.Servers.AnyAsync(item => item.Id == id))
                 return Results.NotFound();
             var credential = await db.ServerCredentials.AsNoTracking().SingleOrDefaultAsync(item => item.ServerTargetId == id);

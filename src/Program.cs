@@ -42,7 +42,7 @@ public partial class Program
         builder.Services.ConfigureHttpJsonOptions(handlers.ConfigureJsonEnums);
         builder.Services.AddProblemDetails();
         if (builder.Configuration.GetValue<bool>("ReverseProxy:TrustForwardedHeaders"))
-            builder.Services.Configure<ForwardedHeadersOptions>(handlers.ConfigureForwardedHeaders2);
+            builder.Services.Configure<ForwardedHeadersOptions>(handlers.ConfigureForwardedHeaders);
         // The fixed application name and key folder decide which keys can unprotect data. If
         // either changes, cookies and any values protected earlier can no longer be read.
         builder.Services.AddDataProtection()
@@ -54,16 +54,16 @@ public partial class Program
         builder.Services.AddSingleton<ILicenseClock, SystemLicenseClock>();
         builder.Services.AddSingleton<IProductReleaseInfo, ProductReleaseInfo>();
         builder.Services.AddSingleton<LicenseEntitlementService>();
-        // Both connected-service clients share the same primary handler factory and retry handler.
-        // The configure delegate and the "License" or "Updates" label passed to the retry handler
-        // are the only differences.
+        // Both connected-service clients share the same configure delegate, primary handler factory
+        // and retry handler. The "License" or "Updates" label passed to the retry handler is the only
+        // difference.
         builder.Services.AddHttpClient("licensing", handlers.DisableHttpClientTimeout)
             .ConfigurePrimaryHttpMessageHandler(() => ConnectedServiceHttp.CreatePrimaryHandler(builder.Configuration))
             .AddHttpMessageHandler(services => new ConnectedServiceRetryHandler(
                 builder.Configuration,
                 services.GetRequiredService<ILogger<ConnectedServiceRetryHandler>>(),
                 "License"));
-        builder.Services.AddHttpClient("updates", handlers.DisableHubClientTimeout)
+        builder.Services.AddHttpClient("updates", handlers.DisableHttpClientTimeout)
             .ConfigurePrimaryHttpMessageHandler(() => ConnectedServiceHttp.CreatePrimaryHandler(builder.Configuration))
             .AddHttpMessageHandler(services => new ConnectedServiceRetryHandler(
                 builder.Configuration,
@@ -437,44 +437,44 @@ public partial class Program
         // Admin policy on top, and routes without it are open to any signed-in user.
         var secured = app.MapGroup("/api").RequireAuthorization();
         secured.MapGet("/license", handlers.GetLicenseSnapshot);
-        secured.MapPost("/license/import", handlers.ImportLicense2).RequireAuthorization("Admin");
+        secured.MapPost("/license/import", handlers.ImportLicense).RequireAuthorization("Admin");
         secured.MapGet("/license/activation-request", handlers.ExportActivationRequest).RequireAuthorization("Admin");
         secured.MapPost("/license/ownership-proof", handlers.CreateOwnershipProof).RequireAuthorization("Admin");
         secured.MapPost("/license/activate-online", handlers.ActivateOnlineLicense).RequireAuthorization("Admin");
-        secured.MapPost("/license/deactivate", handlers.DeactivateLicense2).RequireAuthorization("Admin");
+        secured.MapPost("/license/deactivate", handlers.DeactivateLicense).RequireAuthorization("Admin");
 
         var updates = secured.MapGroup("/updates").RequireAuthorization("Admin");
-        updates.MapGet("/status", handlers.GetUpdateStatus2);
-        updates.MapPut("/configuration", handlers.ConfigureUpdates2);
-        updates.MapPost("/check", handlers.CheckForUpdates2);
+        updates.MapGet("/status", handlers.GetUpdateStatus);
+        updates.MapPut("/configuration", handlers.ConfigureUpdates);
+        updates.MapPost("/check", handlers.CheckForUpdates);
         updates.MapPost("/manifest", handlers.ImportUpdateManifest);
         updates.MapPost("/download-and-stage", handlers.DownloadAndStageUpdate);
         updates.MapPost("/offline-package", handlers.StageOfflineUpdate);
         updates.MapPost("/rollback", handlers.RollbackUpdate);
 
         var notificationSettings = secured.MapGroup("/settings/notifications").RequireAuthorization("Admin");
-        notificationSettings.MapGet("/channels", handlers.ListNotificationChannels2);
-        notificationSettings.MapGet("/channels/{id:guid}", handlers.GetNotificationChannel2);
-        notificationSettings.MapPost("/channels", handlers.CreateNotificationChannel2);
-        notificationSettings.MapPut("/channels/{id:guid}", handlers.UpdateNotificationChannel2);
-        notificationSettings.MapDelete("/channels/{id:guid}", handlers.DeleteNotificationChannel2);
+        notificationSettings.MapGet("/channels", handlers.ListNotificationChannels);
+        notificationSettings.MapGet("/channels/{id:guid}", handlers.GetNotificationChannel);
+        notificationSettings.MapPost("/channels", handlers.CreateNotificationChannel);
+        notificationSettings.MapPut("/channels/{id:guid}", handlers.UpdateNotificationChannel);
+        notificationSettings.MapDelete("/channels/{id:guid}", handlers.DeleteNotificationChannel);
         notificationSettings.MapPost("/channels/{id:guid}/test", handlers.QueueNotificationTest);
         notificationSettings.MapGet("/deliveries", handlers.ListNotificationDeliveries);
         notificationSettings.MapPost("/deliveries/{id:guid}/retry", handlers.RetryNotificationDelivery);
 
         var monitoringSettings = secured.MapGroup("/settings/monitoring").RequireAuthorization("Admin");
-        monitoringSettings.MapGet("/configuration", handlers.GetMonitoringSettings2);
+        monitoringSettings.MapGet("/configuration", handlers.GetMonitoringSettings);
         monitoringSettings.MapPut("/configuration", handlers.SaveMonitoringSettings);
         monitoringSettings.MapGet("/rules", handlers.ListAlertRules);
-        monitoringSettings.MapPost("/rules", handlers.CreateAlertRule2);
-        monitoringSettings.MapPut("/rules/{id:guid}", handlers.UpdateAlertRule2);
-        monitoringSettings.MapDelete("/rules/{id:guid}", handlers.DeleteAlertRule2);
+        monitoringSettings.MapPost("/rules", handlers.CreateAlertRule);
+        monitoringSettings.MapPut("/rules/{id:guid}", handlers.UpdateAlertRule);
+        monitoringSettings.MapDelete("/rules/{id:guid}", handlers.DeleteAlertRule);
         monitoringSettings.MapGet("/incidents", handlers.ListAlertIncidents);
 
         var jobNameExclusions = secured.MapGroup("/policy/job-name-exclusions");
-        jobNameExclusions.MapGet("", handlers.ResolveEnvironmentTarget);
+        jobNameExclusions.MapGet("", handlers.ListJobNameExclusions);
         jobNameExclusions.MapPost("", handlers.SaveJobNameExclusion);
-        jobNameExclusions.MapPut("/{id:guid}", handlers.UpdateJobNameExclusion2);
+        jobNameExclusions.MapPut("/{id:guid}", handlers.UpdateJobNameExclusion);
         jobNameExclusions.MapDelete("/{id:guid}", handlers.DeleteJobNameExclusion);
 
         var storageSettings = secured.MapGroup("/settings/storage").RequireAuthorization("Admin");
@@ -487,27 +487,27 @@ public partial class Program
         secured.MapGet("/reports", handlers.GetReportCatalog);
         secured.MapPut("/reports/{reportKey}/favorite", handlers.MarkReportFavorite);
         secured.MapDelete("/reports/{reportKey}/favorite", handlers.UnmarkReportFavorite);
-        secured.MapPost("/reports/execute", handlers.ExecuteReport2);
+        secured.MapPost("/reports/execute", handlers.ExecuteReport);
         secured.MapPost("/reports/export", handlers.ExportReportWorkbook);
-        secured.MapPost("/reports/custom/validate", handlers.ValidateCustomReport2);
-        secured.MapGet("/reports/custom/{id:guid}", handlers.GetCustomReport2);
-        secured.MapPost("/reports/custom", handlers.CreateCustomReport2);
-        secured.MapPut("/reports/custom/{id:guid}", handlers.UpdateCustomReport2);
-        secured.MapDelete("/reports/custom/{id:guid}", handlers.DeleteCustomReport2);
+        secured.MapPost("/reports/custom/validate", handlers.ValidateCustomReport);
+        secured.MapGet("/reports/custom/{id:guid}", handlers.GetCustomReport);
+        secured.MapPost("/reports/custom", handlers.CreateCustomReport);
+        secured.MapPut("/reports/custom/{id:guid}", handlers.UpdateCustomReport);
+        secured.MapDelete("/reports/custom/{id:guid}", handlers.DeleteCustomReport);
         secured.MapGet("/dashboards", handlers.GetDashboardCatalog);
-        secured.MapGet("/dashboards/{dashboardId:guid}", handlers.GetDashboard2);
-        secured.MapPost("/dashboards", handlers.CreateDashboard2);
-        secured.MapPost("/dashboards/import", handlers.ImportDashboard2);
+        secured.MapGet("/dashboards/{dashboardId:guid}", handlers.GetDashboard);
+        secured.MapPost("/dashboards", handlers.CreateDashboard);
+        secured.MapPost("/dashboards/import", handlers.ImportDashboard);
         secured.MapPost("/dashboards/{dashboardId:guid}/publish", handlers.PublishDashboard);
-        secured.MapPost("/dashboards/{dashboardId:guid}/clone", handlers.CloneDashboard2);
+        secured.MapPost("/dashboards/{dashboardId:guid}/clone", handlers.CloneDashboard);
         secured.MapPost("/dashboards/{dashboardId:guid}/restore-defaults", handlers.RestoreDashboardDefaults);
-        secured.MapPost("/dashboards/{dashboardId:guid}/panels", handlers.CreateDashboardPanel2);
-        secured.MapPut("/dashboards/{dashboardId:guid}/panels/{panelId:guid}", handlers.UpdateDashboardPanel2);
-        secured.MapDelete("/dashboards/{dashboardId:guid}/panels/{panelId:guid}", handlers.DeleteDashboardPanel2);
+        secured.MapPost("/dashboards/{dashboardId:guid}/panels", handlers.CreateDashboardPanel);
+        secured.MapPut("/dashboards/{dashboardId:guid}/panels/{panelId:guid}", handlers.UpdateDashboardPanel);
+        secured.MapDelete("/dashboards/{dashboardId:guid}/panels/{panelId:guid}", handlers.DeleteDashboardPanel);
         secured.MapPut("/dashboards/{dashboardId:guid}/layout", handlers.SaveDashboardLayout);
         secured.MapPost("/dashboards/{dashboardId:guid}/panels/test", handlers.TestDashboardPanel);
         secured.MapPost("/dashboards/{dashboardId:guid}/panels/{panelId:guid}/execute", handlers.ExecuteDashboardPanel);
-        secured.MapGet("/dashboards/{dashboardId:guid}/export", handlers.ExportDashboard2);
+        secured.MapGet("/dashboards/{dashboardId:guid}/export", handlers.ExportDashboard);
         secured.MapGet("/deployment/catalog", handlers.GetDeploymentCatalog);
         secured.MapGet("/deployment/status", handlers.GetDeploymentStatus);
         secured.MapGet("/deployment/history", handlers.GetDeploymentRuns);
@@ -515,7 +515,7 @@ public partial class Program
         secured.MapPost("/deployment/private-scripts", handlers.UploadScripts);
         secured.MapPut("/deployment/private-script-groups/{groupId:guid}", handlers.RenameScriptGroup);
         secured.MapDelete("/deployment/private-scripts/{id:guid}", handlers.DeleteScript);
-        secured.MapPost("/deployment/execute", handlers.ExecuteDeployment2);
+        secured.MapPost("/deployment/execute", handlers.ExecuteDeployment);
         secured.MapGet("/auth/me", handlers.GetCurrentUser);
 
         secured.MapGet("/users", handlers.ListUsers).RequireAuthorization("Admin");
@@ -534,7 +534,7 @@ public partial class Program
         secured.MapPost("/servers/import-cms", handlers.ImportCmsServers).RequireAuthorization("Admin");
         secured.MapPut("/servers/{id:guid}", handlers.UpdateServer).RequireAuthorization("Admin");
         secured.MapDelete("/servers/{id:guid}", handlers.DeleteServer).RequireAuthorization("Admin");
-        secured.MapGet("/servers/{id:guid}/connection-credential", handlers.GetCredentialStatus2).RequireAuthorization("Admin");
+        secured.MapGet("/servers/{id:guid}/connection-credential", handlers.GetCredentialStatus).RequireAuthorization("Admin");
         secured.MapPut("/servers/{id:guid}/connection-credential", handlers.SaveCredential).RequireAuthorization("Admin");
         secured.MapDelete("/servers/{id:guid}/connection-credential", handlers.DeleteCredential).RequireAuthorization("Admin");
         secured.MapGet("/servers/{id:guid}/health", handlers.GetServerHealthHistory);
@@ -547,7 +547,7 @@ public partial class Program
         secured.MapGet("/patching/configuration", handlers.GetPatchConfiguration);
         secured.MapPut("/patching/configuration", handlers.SavePatchConfiguration);
         secured.MapGet("/patching/assessment", handlers.AssessPatching);
-        secured.MapPost("/patching/preflight", handlers.RunPatchPreflight2);
+        secured.MapPost("/patching/preflight", handlers.RunPatchPreflight);
         secured.MapGet("/patching/history", handlers.GetPatchPreflightHistory);
         secured.MapGet("/thresholds", handlers.GetThresholdPayload);
         secured.MapGet("/servers/{id:guid}/checks/{checkId}/policy", handlers.GetServerCheckThreshold);
@@ -555,7 +555,7 @@ public partial class Program
         secured.MapPut("/thresholds/{environment}", handlers.SaveThresholds);
         secured.MapDelete("/thresholds/{environment}", handlers.ResetThresholds);
         secured.MapPost("/credentials/estate/scan", handlers.ScanCredentials).RequireAuthorization("Admin");
-        secured.MapPost("/credentials/actions", handlers.ApplyCredentialBulkAction2).RequireAuthorization("Admin");
+        secured.MapPost("/credentials/actions", handlers.ApplyCredentialBulkAction).RequireAuthorization("Admin");
 
         // Sits outside /api and allows anonymous calls, so a liveness probe needs no session.
         app.MapGet("/health/live", handlers.GetHealthStatus).AllowAnonymous();
