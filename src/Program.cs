@@ -83,7 +83,7 @@ public partial class Program
         builder.Services.AddScoped<AlertEvaluationService>();
         builder.Services.AddScoped<ApplicationStorageService>();
         // This is the same instance whose provider and connection string configure the DbContext
-        // at 83.
+        // below.
         builder.Services.AddSingleton(applicationStorage);
         builder.Services.AddSingleton<ApplicationMaintenanceState>();
         // Both senders are registered under one interface. Resolving
@@ -101,8 +101,8 @@ public partial class Program
         builder.Services.AddHostedService<FreeEditionStorageEnforcer>();
         builder.Services.AddSignalR().AddJsonProtocol(handlers.ConfigureHubJsonEnums);
         // AddDbContextFactory also registers AppDbContext as a scoped service built from this
-        // factory. The scope at 107 and AddEntityFrameworkStores both resolve it that way. The
-        // provider and connection string come from the storage object loaded at 26.
+        // factory. The schema scope below and AddEntityFrameworkStores both resolve it that way.
+        // The provider and connection string come from the storage object loaded above.
         builder.Services.AddDbContextFactory<AppDbContext>(options =>
             ApplicationStorageBootstrap.Configure(options, applicationStorage.Provider, applicationStorage.ConnectionString),
             ServiceLifetime.Singleton);
@@ -117,7 +117,7 @@ public partial class Program
 
         var app = builder.Build();
         // Without a path or options, UseExceptionHandler needs the problem-details service
-        // registered at 35 and throws at startup without it.
+        // registered above and throws at startup without it.
         app.UseExceptionHandler();
         app.Use(handlers.SecurityHeadersMiddleware);
         // UseDefaultFiles only rewrites "/" to the default file, so it has to run before
@@ -152,17 +152,17 @@ public partial class Program
             // and rows as they are.
             if (db.Database.IsSqlite())
             {
-                await using (var connection = db.Database.GetDbConnection().CreateCommand())
+                await using (var command = db.Database.GetDbConnection().CreateCommand())
                 {
                     // The connection is opened here by hand, so EF Core leaves it open for the
-                    // life of this context. The commands at 155 and 334 don't open it themselves
+                    // life of this context. The later column checks don't open it themselves
                     // and depend on this happening first.
-                    if (connection.Connection!.State != ConnectionState.Open)
-                        await connection.Connection.OpenAsync();
-                    connection.CommandText = "SELECT COUNT(*) FROM pragma_table_info('AspNetUsers') WHERE name = 'IsBuiltIn'";
+                    if (command.Connection!.State != ConnectionState.Open)
+                        await command.Connection.OpenAsync();
+                    command.CommandText = "SELECT COUNT(*) FROM pragma_table_info('AspNetUsers') WHERE name = 'IsBuiltIn'";
                     // SQLite hands COUNT(*) back as a 64-bit integer, hence the conversion rather
                     // than a cast to int.
-                    var count = Convert.ToInt32(await connection.ExecuteScalarAsync());
+                    var count = Convert.ToInt32(await command.ExecuteScalarAsync());
                     // The column is added NOT NULL with DEFAULT 0, so every existing user starts
                     // as not built-in.
                     if (count <= 0)
