@@ -19,7 +19,7 @@ public partial class Program
                 && !principal.IsInRole("admin")
                 && !principal.IsInRole("database_administrator"))
             {
-                return Results.Json(new { error = "Your role cannot modify alert thresholds." }, statusCode: 403);
+                return Results.Json(new { error = "Your role cannot modify alert thresholds." }, statusCode: StatusCodes.Status403Forbidden);
             }
 
             await using var db = await factory.CreateDbContextAsync(token);
@@ -379,7 +379,7 @@ public partial class Program
             }
             if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator"))
             {
-                return Results.Json(new { error = "Your role cannot configure the patch source." }, statusCode: 403);
+                return Results.Json(new { error = "Your role cannot configure the patch source." }, statusCode: StatusCodes.Status403Forbidden);
             }
             try
             {
@@ -408,7 +408,7 @@ public partial class Program
             }
             if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator") && !principal.IsInRole("deployment_operator"))
             {
-                return Results.Json(new { error = "Your role is not authorized to run patching preflight." }, statusCode: 403);
+                return Results.Json(new { error = "Your role is not authorized to run patching preflight." }, statusCode: StatusCodes.Status403Forbidden);
             }
             try
             {
@@ -507,7 +507,7 @@ public partial class Program
             }
             if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator"))
             {
-                return Results.Json(new { error = "Your role cannot modify alert thresholds." }, statusCode: 403);
+                return Results.Json(new { error = "Your role cannot modify alert thresholds." }, statusCode: StatusCodes.Status403Forbidden);
             }
             try
             {
@@ -527,7 +527,7 @@ public partial class Program
             }
             if (!principal.IsInRole("Admin") && !principal.IsInRole("admin") && !principal.IsInRole("database_administrator"))
             {
-                return Results.Json(new { error = "Your role cannot reset alert thresholds." }, statusCode: 403);
+                return Results.Json(new { error = "Your role cannot reset alert thresholds." }, statusCode: StatusCodes.Status403Forbidden);
             }
             try
             {

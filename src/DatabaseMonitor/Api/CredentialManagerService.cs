@@ -90,12 +90,11 @@ public sealed class CredentialManagerService
 
     var scannedAt = DateTimeOffset.UtcNow;
     var servers = targets.Select(item => new CredentialServer(item.Target.Id, item.Target.Name, item.Target.Engine, item.Target.Environment, $"{item.Target.Host}:{item.Target.Port}")).ToArray();
-    var errors = scanErrors;
     // Missing is measured only against servers that scanned without error; a server whose scan
     // failed lists the account as neither present nor missing.
     var accountMatrix = byKey.Values.Select(item => new CredentialAccountMatrix(
       item.Username, item.States.Keys.Order().ToArray(), scannedIds.Except(item.States.Keys).Order().ToArray(), item.States)).OrderBy(item => item.Username, StringComparer.OrdinalIgnoreCase).ToArray();
-    var snapshot = new CredentialEstateSnapshot(scannedAt, servers, errors, accountMatrix);
+    var snapshot = new CredentialEstateSnapshot(scannedAt, servers, scanErrors, accountMatrix);
     // The cache is a single row with id 1, created on the first scan and overwritten by every
     // later one.
     var cache = await Database.CredentialEstateCaches.SingleOrDefaultAsync(item => item.Id == 1, cancellationToken);
@@ -246,7 +245,7 @@ ORDER BY User, Host
     await RejectProviderManagedAccountAsync(connection, target.Engine, account, cancellationToken);
     if (action == "create_or_alter")
     {
-      var exists = await ListAccountsOnConnectionAsync(connection, target.Engine, account, cancellationToken);
+      var exists = await AccountExistsAsync(connection, target.Engine, account, cancellationToken);
       // create_or_alter becomes change_password when the account exists and create otherwise; the
       // check and the change are separate statements.
       action = exists ? "change_password" : "create";
@@ -302,7 +301,7 @@ ORDER BY User, Host
     }
   }
 
-  private static async Task<bool> ListAccountsOnConnectionAsync(DbConnection connection, DatabaseEngine engine, string account, CancellationToken cancellationToken)
+  private static async Task<bool> AccountExistsAsync(DbConnection connection, DatabaseEngine engine, string account, CancellationToken cancellationToken)
   {
     var (user, host) = MySqlAccount(account);
     await using var command = connection.CreateCommand();

@@ -101,7 +101,7 @@ public sealed class EstatePatchingService(
             // stored access status are Healthy; a missing observation means offline.
             var connected = connectivity?.Status == HealthStatus.Healthy
                 && server.AccessStatus == HealthStatus.Healthy;
-            var platform = ("unknown", "Operating system not detected");
+            (string Platform, string Distribution) platform = ("unknown", "Operating system not detected");
             if (connected)
             {
                 await gate.WaitAsync(cancellationToken);
@@ -132,7 +132,7 @@ public sealed class EstatePatchingService(
             var state = !connected ? "offline" :
                 patch?.Status == HealthStatus.Healthy ? "current" :
                 patch?.Status is HealthStatus.Warning or HealthStatus.Critical ? "ready" : "setup";
-            var preparation = platform.Item1 switch
+            var preparation = platform.Platform switch
             {
                 "windows" => "SQL Agent local installer or dbatools",
                 "linux" => "SSH with apt, dnf/yum, or zypper",
@@ -143,7 +143,7 @@ public sealed class EstatePatchingService(
                 server.Id, server.Name, server.Host, server.Port, server.Environment, server.Version,
                 string.IsNullOrWhiteSpace(current) ? "Unknown" : current, target,
                 patch?.Summary ?? "Patch currency has not been assessed.", state,
-                platform.Item1, platform.Item2,
+                platform.Platform, platform.Distribution,
                 state == "current" ? "Not required" : preparation, connected, state == "ready");
         });
         var items = await Task.WhenAll(tasks);

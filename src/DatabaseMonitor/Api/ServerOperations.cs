@@ -20,12 +20,12 @@ public sealed class RefreshQueue : IRefreshQueue
 public sealed class RefreshExecutor
 {
     private readonly AppDbContext _database;
-    private readonly Microsoft.AspNetCore.DataProtection.IDataProtectionProvider _protection;
+    private readonly IDataProtectionProvider _protection;
     private readonly ConnectionProbeService _probes;
     private readonly EngineHealthCheckService _engineChecks;
     private readonly AlertEvaluationService _alerts;
     private readonly LicenseEntitlementService _licensing;
-    public RefreshExecutor(AppDbContext database, Microsoft.AspNetCore.DataProtection.IDataProtectionProvider protection, ConnectionProbeService probes, EngineHealthCheckService engineChecks, AlertEvaluationService alerts, LicenseEntitlementService licensing) { _database = database; _protection = protection; _probes = probes; _engineChecks = engineChecks; _alerts = alerts; _licensing = licensing; }
+    public RefreshExecutor(AppDbContext database, IDataProtectionProvider protection, ConnectionProbeService probes, EngineHealthCheckService engineChecks, AlertEvaluationService alerts, LicenseEntitlementService licensing) { _database = database; _protection = protection; _probes = probes; _engineChecks = engineChecks; _alerts = alerts; _licensing = licensing; }
 
     public async Task<IReadOnlyList<ServerRefreshResult>> RunAsync(Guid? serverTargetId, Func<ServerRefreshResult, Task> onProgress, CancellationToken cancellationToken)
     {
@@ -61,7 +61,7 @@ public sealed class RefreshExecutor
                 var result = await _probes.TestAsync(item.Target, item.Username, item.Password, cancellationToken);
                 // Engine checks run only after connectivity is Healthy.
                 var engine = result.Status == HealthStatus.Healthy ? await _engineChecks.RunAsync(item.Target, item.Username, item.Password, cancellationToken) : Array.Empty<EngineCheckResult>();
-                return (item.Target, result, (IReadOnlyList<EngineCheckResult>)engine);
+                return (item.Target, result, engine);
             }
             finally { concurrency.Release(); }
         }));
@@ -107,11 +107,11 @@ public sealed class RefreshExecutor
     /// <summary>
     /// Other authentication modes are probed with null credentials.
     /// </summary>
-    private static ProbeWork ResolveWork(ServerTarget target, IReadOnlyDictionary<Guid, ServerCredential> credentials, Microsoft.AspNetCore.DataProtection.IDataProtector protector) => target.AuthenticationMode != "username-password" ? new ProbeWork(target, null, null, null) :
+    private static ProbeWork ResolveWork(ServerTarget target, IReadOnlyDictionary<Guid, ServerCredential> credentials, IDataProtector protector) => target.AuthenticationMode != "username-password" ? new ProbeWork(target, null, null, null) :
         !credentials.TryGetValue(target.Id, out var credential) ? new ProbeWork(target, null, null, "A connection credential is not configured.") :
         Unprotect(protector, credential.ProtectedUsername, credential.ProtectedPassword) is { } unprotected ? new ProbeWork(target, unprotected.Username, unprotected.Password, null) : new ProbeWork(target, null, null, "The stored credential cannot be decrypted.");
 
-    private static (string Username, string Password)? Unprotect(Microsoft.AspNetCore.DataProtection.IDataProtector protector, string protectedUsername, string protectedPassword)
+    private static (string Username, string Password)? Unprotect(IDataProtector protector, string protectedUsername, string protectedPassword)
     {
         // If either field fails to decrypt, the whole pair is rejected.
         try { return (protector.Unprotect(protectedUsername), protector.Unprotect(protectedPassword)); }
