@@ -82,7 +82,7 @@ public partial class Program {
         internal async Task<IResult> TestConnectionAsync(ServerConnectionTestRequest request, AppDbContext db, IDataProtectionProvider protection, ConnectionProbeService probe, CancellationToken cancellationToken) {
             // Enabled is passed as true only to satisfy the shared validator. It has no effect on
             // the test.
-            var definition = ValidateServerRequest(new ServerRequest(
+            var validation = ValidateServerRequest(new ServerRequest(
                 request.Name,
                 request.Engine,
                 request.Host,
@@ -91,7 +91,7 @@ public partial class Program {
                 request.Environment,
                 request.AuthenticationMode,
                 true));
-            if (definition is not null) return definition;
+            if (validation is not null) return validation;
 
             var authenticationMode = request.AuthenticationMode.Trim().ToLowerInvariant();
             if (authenticationMode == "integrated" && request.Engine != DatabaseEngine.SqlServer) {
@@ -137,7 +137,7 @@ public partial class Program {
         }
 
         internal async Task<IResult> CreateServerAsync(ServerRequest request, AppDbContext db, LicenseEntitlementService licensing) {
-            if (ValidateServerRequest(request) is { } definition) return definition;
+            if (ValidateServerRequest(request) is { } validation) return validation;
             // Names are compared after trimming, and request names are trimmed before saving, so "
             // db1 " conflicts with "db1".
             if (await db.Servers.AnyAsync(item => item.Name == request.Name.Trim())) return Results.Conflict(new { error = $"A server named '{request.Name.Trim()}' already exists." });

@@ -51,11 +51,11 @@ public sealed class ApplicationStorageService(AppDbContext source, ApplicationSt
         try
         {
             Validate(request);
-            string build = BuildConnectionString(request, false);
+            string connectionString = BuildConnectionString(request, false);
             // Comparing the built string with the current one catches an attempt to copy onto the
             // database already in use. A differently formatted but equivalent string will not
             // match.
-            if (request.Provider == current.Provider && string.Equals(build, current.ConnectionString, StringComparison.Ordinal)) throw new ArgumentException("Choose a different destination database.");
+            if (request.Provider == current.Provider && string.Equals(connectionString, current.ConnectionString, StringComparison.Ordinal)) throw new ArgumentException("Choose a different destination database.");
             // Waits up to 60 polls of 500 ms, about 30 seconds, for refresh runs and sending
             // deliveries to finish, so the copy doesn't capture rows mid-update. Clearing the
             // tracker each pass stops cached entities from hiding state changes.
@@ -127,7 +127,7 @@ public sealed class ApplicationStorageService(AppDbContext source, ApplicationSt
                 await transaction.CommitAsync(token);
                 // The pending file is written only after the commit succeeds. This keeps a staged
                 // cutover from ever pointing at a partial copy.
-                await ApplicationStorageBootstrap.WriteAsync(current.BootstrapPath + ".pending", request.Provider, build, protection, token);
+                await ApplicationStorageBootstrap.WriteAsync(current.BootstrapPath + ".pending", request.Provider, connectionString, protection, token);
                 run.State = DataMigrationState.Completed; run.FinishedAt = DateTimeOffset.UtcNow; run.ProgressJson = JsonSerializer.Serialize(progress); run.ValidationJson = JsonSerializer.Serialize(new{passed=true,rows=progress.Values.Sum()}); await source.SaveChangesAsync(token);
                 return new(run.Id,"Completed", progress, true, "Copy verified. Activate the pending cutover, then restart the application.");
             }
