@@ -1,15 +1,3 @@
-using System.Data.Common;
-using System.Net.Mail;
-using System.Text.Json;
-using System.Threading.Channels;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using MySqlConnector;
-using Npgsql.EntityFrameworkCore.PostgreSQL;
-using Oracle.ManagedDataAccess.Client;
-
 namespace DatabaseMonitor.Api;
 
 public enum NotificationChannelType

@@ -1,12 +1,3 @@
-using System.Data.Common;
-using System.Net.Mail;
-using System.Text.Json;
-using System.Threading.Channels;
-using Microsoft.EntityFrameworkCore;
-using Oracle.ManagedDataAccess.Client;
-using MySqlConnector;
-using Npgsql;
-
 namespace DatabaseMonitor.Api;
 
 /// <summary>
